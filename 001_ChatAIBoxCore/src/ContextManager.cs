@@ -1,0 +1,11 @@
+/*
+ * Declares records for context coverage progress and for prepared messages with their summary
+ * cache and token estimate.
+ */
+using System.Text.Json.Nodes;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
+
+namespace ChatAIBox.Core;
+
+public sealed record ContextProgress(int Covered, int Total, int Offset = 0, int TotalCharacters = 0);
+public sealed record PreparedContext(JsonArray Messages, ContextSummary Cache, int Compressed, int EstimatedTokens);

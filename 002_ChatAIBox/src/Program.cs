@@ -1,0 +1,29 @@
+/*
+ * Adds a Window extension that finds the window's AppWindow through its native handle and window
+ * id, sets its icon from icon.ico, and replaces the title only while it is still "WinUI Desktop".
+ */
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using System.ComponentModel;
+namespace ChatAIBox;
+/// <summary>
+/// Provides extension methods for <see cref="Window"/>.
+/// </summary>
+[EditorBrowsable(EditorBrowsableState.Never)]
+public static class WindowExtensions
+{
+    /// <summary>
+    /// Sets the icon for this <see cref="Window"/>.
+    /// </summary>
+    /// <param name="window">The window.</param>
+    public static void SetWindowIcon(this Window window)
+    {
+        var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
+        var windowId = Win32Interop.GetWindowIdFromWindow(hwnd);
+        var appWindow = AppWindow.GetFromWindowId(windowId);
+
+        appWindow.SetIcon("icon.ico");
+if (appWindow.Title == "WinUI Desktop") appWindow.Title = "ChatAIBox";
+    }
+}
