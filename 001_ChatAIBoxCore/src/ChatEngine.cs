@@ -275,11 +275,11 @@ public sealed class ChatEngine : IAsyncDisposable
             lock (job) if (job.Busy) job.Live = Build();
             Notify();
             job.Phase = web ? "正在检索与思考…" : "正在思考…";
-            await ModelClient.StreamAsync(
+            await Models.StreamAsync(
                 prepared.Messages, settings.Model, provider,
                 text =>
                 {
-                    stream.Content.Append(text);
+                    stream.Feed(text);
                     // Generation stops once the content passes the storage limit. The catch block
                     // recognises this error by part of its message text.
                     if (stream.Content.Length > NetworkPolicy.MaxStoredTextLength)
@@ -313,8 +313,8 @@ public sealed class ChatEngine : IAsyncDisposable
                     UpdateLive();
                     return Task.CompletedTask;
                 },
-                () => Task.FromResult<(string Content, string Reasoning, Source[] Sources, string[] Searches)?>(
-                    (stream.Content.Length, stream.ReasoningLength, stream.Sources.Count, stream.Searches.Count) ==
+                () => Task.FromResult<(string Content, string Reasoning, Source[] Sources, SearchTrace[] Searches)?>(
+                    (stream.Content.Length, stream.ReasoningLength, stream.Sources.Length, stream.Searches.Length) ==
                         (job.LiveCheckpoint.Length, job.LiveReasoningCheckpoint, job.LiveSourceCheckpoint, job.LiveSearchCheckpoint)
                     ? null
                     : (stream.Content.ToString(), stream.ReasoningText, stream.Sources.ToArray(), stream.Searches.ToArray())),
@@ -333,7 +333,7 @@ public sealed class ChatEngine : IAsyncDisposable
                     };
                     await Store.MergeAsync(new[] { live with { Rev = Store.NextRevision() } }).ConfigureAwait(false);
                 },
-                deferContext: true);
+                deferContext: true, thinking: thinking, web: web);
             // Busy is cleared under the job lock before the final record is built. A pending
             // PublishAsync then sees the job stopped and leaves Live alone.
             lock (job) job.Busy = false;
@@ -518,18 +518,18 @@ public sealed class ChatEngine : IAsyncDisposable
             // Forces a full compression with no existing summary. The summary is returned rather
             // than stored through persistSummary.
             var prepared = await ContextBuilder.PrepareAsync(
-                messages, budget, autoCompress: true, vision: false, existing: null,
-                func: (summary, batch, cancellation) => ContextBuilder.SummarizeAsync(
+                messages, budget, enabled: true, includeImages: false, cache: null,
+                summarize: (summary, batch, cancellation) => ContextBuilder.SummarizeAsync(
                     Models, settings.Model, provider.Id, summary, batch,
                     Math.Min(81_920, Math.Min(provider.MaxOutputTokens, budget / 4)), cancellation, Status),
-                persistSummary: _ => Task.CompletedTask,
+                checkpoint: _ => Task.CompletedTask,
                 token: job.Cancellation.Token,
                 progress: progress => Status(
                     $"正在手动压缩 {progress.Covered}/{progress.Total} 条" +
                     (progress.Offset > 0 ? $"（{progress.Offset}/{progress.TotalCharacters} 字符）" : "") + "…"),
-                forceFull: true,
-                manualCompressionSafeguard: true,
-                maximumPlannerOutputTokens: provider.Id == "deepseek" ? 24_000 : Math.Max(512, budget / 8))
+                force: true,
+                manual: true,
+                chunkBudget: provider.Id == "deepseek" ? 24_000 : Math.Max(512, budget / 8))
                 .ConfigureAwait(false);
             // Checks for cancellation again after summarising, because that step can run for a
             // long time.

@@ -6,7 +6,6 @@
  */
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
-using ChatAIBox.Core.Api;
 
 namespace ChatAIBox.Core;
 

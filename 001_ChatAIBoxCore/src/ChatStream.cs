@@ -25,6 +25,8 @@ public sealed partial class ChatStream
 
     public string Content { get { lock (sync) return content.ToString(); } }
     public string Reasoning { get { lock (sync) return reasoning.ToString(); } }
+    public string ReasoningText => Reasoning;
+    public int ReasoningLength { get { lock (sync) return reasoning.Length; } }
     public Source[] Sources { get; private set; } = [];
     public SearchTrace[] Searches { get { lock (sync) return [.. searches]; } }
     public string? FinishReason { get; private set; }
@@ -121,6 +123,14 @@ public sealed partial class ChatStream
         if (index >= 0) searches[index] = trace; else searches.Add(trace);
     }
 
+    /// <summary>Records a search step the client reported, unless a trace already names it.</summary>
+    public void AddSearch(string name, string detail)
+    {
+        lock (sync)
+            if (searches.All(s => s.Id != name && s.Kind != name && s.Url != name && !s.Queries.Contains(name)))
+                searches.Add(new SearchTrace(name, "status", [detail], "completed", null));
+    }
+
     /// <summary>Flush remaining SSE data. Throws when the server never sent [DONE].</summary>
     public void Finish()
     {
@@ -136,3 +146,6 @@ public sealed partial class ChatStream
         if (!Done) throw new IOException("流式连接提前中断，已保留收到的内容");
     }
 }
+
+/// <summary>A model asking for more searches because the evidence found so far was too thin.</summary>
+public sealed record SearchVerify(string[] Queries);

@@ -46,6 +46,67 @@ public sealed partial class DirectSyncServer : IAsyncDisposable {
             _ = ServeAsync(client);
         }
     }
+    /// <summary>
+    /// Reads one POST /sync request, opens the sealed SyncMessage and refuses it when it is no
+    /// request, is more than five minutes off or repeats an accepted id. A control request gets
+    /// RecordStore's answer; any other one is merged, and the records the sender's inventory lacks
+    /// go back sealed. Every refusal gets a 404 with no body worth reading.
+    /// </summary>
+    async Task ServeAsync(TcpClient client) {
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
+        timeout.CancelAfter(TimeSpan.FromMinutes(2));
+        try {
+            using (client) {
+                var stream = client.GetStream();
+                var data = new MemoryStream();
+                var buffer = new byte[65536];
+                int end, length = -1;
+                while ((end = data.ToArray().AsSpan().IndexOf("\r\n\r\n"u8)) < 0) {
+                    if (data.Length > 16384) throw new InvalidDataException("请求头过大");
+                    var count = await stream.ReadAsync(buffer, timeout.Token).ConfigureAwait(false);
+                    if (count == 0) return;
+                    data.Write(buffer, 0, count);
+                }
+                var head = Encoding.ASCII.GetString(data.ToArray(), 0, end).Split("\r\n");
+                foreach (var line in head.Skip(1))
+                    if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line[15..].Trim());
+                if (!head[0].StartsWith("POST /sync ", StringComparison.Ordinal) || length is < 0 or > 96 * 1024 * 1024) {
+                    await ReplyAsync(stream, 404, "{}", timeout.Token).ConfigureAwait(false);
+                    return;
+                }
+                while (data.Length - end - 4 < length) {
+                    var count = await stream.ReadAsync(buffer, timeout.Token).ConfigureAwait(false);
+                    if (count == 0) return;
+                    data.Write(buffer, 0, count);
+                }
+                SyncMessage message, response;
+                try {
+                    message = SyncCrypto.Open<SyncMessage>(Json.Read<Envelope>(Encoding.UTF8.GetString(data.ToArray(), end + 4, length)), key);
+                    var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    lock (seen) {
+                        foreach (var old in seen.Where(p => now - p.Value > 300_000).Select(p => p.Key).ToArray()) seen.Remove(old);
+                        if (message.Kind != "request" || Math.Abs(now - message.At) > 300_000 || seen.ContainsKey(message.Id) || seen.Count >= 10_000) throw new InvalidDataException("过期或重复的同步请求");
+                        seen[message.Id] = now;
+                    }
+                    response = await store.ControlAsync(message).ConfigureAwait(false) ?? await MergeAsync(message).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException) {
+                    await ReplyAsync(stream, 404, "{}", timeout.Token).ConfigureAwait(false);
+                    return;
+                }
+                await ReplyAsync(stream, 200, Json.Write(SyncCrypto.Seal(response, key)), timeout.Token).ConfigureAwait(false);
+                Saved?.Invoke();
+            }
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or IOException or SocketException or InvalidDataException or FormatException) { }
+        finally { limit.Release(); }
+    }
+    async Task<SyncMessage> MergeAsync(SyncMessage message) {
+        await store.MergeAsync(message.Records, null, null).ConfigureAwait(false);
+        var known = SyncCrypto.Inventory(message.Known);
+        var records = store.Snapshot().Records.Where(r => known == null || !known.TryGetValue(r.Id, out var rev) || rev != r.Rev).ToArray();
+        return new("response", message.Id, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), records);
+    }
     static async Task ReplyAsync(NetworkStream stream, int code, string text, CancellationToken token) {
         byte[] body = Encoding.UTF8.GetBytes(text);
         // Every code other than 200 gets the reason Not Found, and Content-Length is the UTF-8

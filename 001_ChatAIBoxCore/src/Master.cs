@@ -392,4 +392,9 @@ public sealed class GenerationJob(string chatId)
     public string ContextInfo { get; internal set; } = "";
     public string Error { get; internal set; } = "";
     public bool Busy { get; internal set; } = true;
+    /// <summary>Content, reasoning length, source and search counts at the last checkpoint save.</summary>
+    internal string LiveCheckpoint { get; set; } = "";
+    internal int LiveReasoningCheckpoint { get; set; }
+    internal int LiveSourceCheckpoint { get; set; }
+    internal int LiveSearchCheckpoint { get; set; }
 }

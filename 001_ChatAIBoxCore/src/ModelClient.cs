@@ -51,7 +51,49 @@ public sealed class ModelClient
         return JsonNode.Parse(await ReadLimitedAsync(response, 16_000_000, token).ConfigureAwait(false))?.AsObject() ?? throw new InvalidDataException("模型返回内容无效");
     }
 
-    public async Task StreamAsync(JsonObject body, string? providerId, ChatStream stream, CancellationToken token)
+    public Task StreamAsync(JsonObject body, string? providerId, ChatStream stream, CancellationToken token)
+        => StreamAsync(body, providerId, text => { stream.Feed(text); return Task.CompletedTask; }, stream, token);
+
+    /// <summary>
+    /// Builds the request from the prepared messages and streams it. Each raw chunk is parsed here
+    /// first, so error frames stop the run, then handed to content; new or changed search traces
+    /// are reported, and live snapshots that changed are handed to checkpoint, with deferContext
+    /// at most every five seconds instead of after every chunk.
+    /// </summary>
+    public async Task StreamAsync(JsonArray messages, string model, Provider provider, Func<string, Task> content,
+        Func<string, string, Task> searching, Func<string, bool, Task> searched, Func<SearchVerify, Task> verify,
+        Func<Task<(string Content, string Reasoning, Source[] Sources, SearchTrace[] Searches)?>> live, CancellationToken token,
+        Func<string, Source[], SearchTrace[], Task> checkpoint, bool deferContext = false, bool thinking = true, bool web = false)
+    {
+        var body = new JsonObject
+        {
+            ["model"] = model, ["messages"] = messages.DeepClone(), ["max_tokens"] = provider.MaxOutputTokens,
+            ["stream_options"] = new JsonObject { ["include_usage"] = true },
+            ["thinking"] = new JsonObject { ["type"] = thinking ? "enabled" : "disabled" }
+        };
+        if (web) { body["tools"] = new JsonArray(new JsonObject { ["type"] = "web_search" }); body["web_search_options"] = new JsonObject(); }
+        var parser = new ChatStream();
+        var reported = new Dictionary<string, string>();
+        var saved = System.Diagnostics.Stopwatch.StartNew();
+        await StreamAsync(body, provider.Id, async text =>
+        {
+            parser.Feed(text);
+            await content(text).ConfigureAwait(false);
+            foreach (var trace in parser.Searches.Where(t => !reported.TryGetValue(t.Id, out var status) || status != t.Status))
+            {
+                reported[trace.Id] = trace.Status;
+                var query = trace.Queries.FirstOrDefault() ?? "";
+                if (trace.Kind == "verify") await verify(new(trace.Queries)).ConfigureAwait(false);
+                else if (trace.Status == "searching") await searching(trace.Kind, query).ConfigureAwait(false);
+                else await searched(trace.Url ?? query, trace.Status == "completed").ConfigureAwait(false);
+            }
+            if (deferContext && saved.Elapsed < TimeSpan.FromSeconds(5)) return;
+            saved.Restart();
+            if (await live().ConfigureAwait(false) is { } snapshot) await checkpoint(snapshot.Content, snapshot.Sources, snapshot.Searches).ConfigureAwait(false);
+        }, parser, token).ConfigureAwait(false);
+    }
+
+    private async Task StreamAsync(JsonObject body, string? providerId, Func<string, Task> feed, ChatStream stream, CancellationToken token)
     {
         var s = get(); var provider = s.Provider(providerId);
         using var client = NetworkPolicy.Client(NetworkPolicy.Proxy(s, desktop));
@@ -76,10 +118,27 @@ public sealed class ModelClient
             size += count;
             if (size > 16_000_000) throw new InvalidDataException("模型返回内容过大");
             // Chunks go out as read, so one Feed call may hold part of an event or several events.
-            stream.Feed(new string(chars, 0, count));
+            await feed(new string(chars, 0, count)).ConfigureAwait(false);
         }
         // Reached only on a clean end of stream; exceptions and cancellation skip it.
         stream.Finish();
+    }
+
+    /// <summary>
+    /// One JSON request to the provider's chat endpoint (path names it as the OpenAI form spells it),
+    /// tried up to three times on network or server errors; retry hears about each new attempt.
+    /// </summary>
+    public async Task<JsonObject> SendJsonAsync(string? providerId, string path, JsonObject body, CancellationToken token, Action<string>? retry = null)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { return await CompleteAsync(body, providerId, token).ConfigureAwait(false); }
+            catch (Exception error) when (attempt < 3 && !token.IsCancellationRequested && error is IOException or HttpRequestException { StatusCode: null or >= HttpStatusCode.InternalServerError or HttpStatusCode.TooManyRequests })
+            {
+                retry?.Invoke($"请求失败，正在重试（{attempt}/2）…");
+                await Task.Delay(TimeSpan.FromSeconds(attempt), token).ConfigureAwait(false);
+            }
+        }
     }
 
     private static HttpRequestMessage ChatRequest(Provider provider, JsonObject body)

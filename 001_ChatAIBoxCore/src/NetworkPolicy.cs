@@ -15,6 +15,8 @@ namespace ChatAIBox.Core;
 
 public static partial class NetworkPolicy
 {
+    /// <summary>Longest reply or reasoning text kept in one stored message; two of them stay within the record limit.</summary>
+    public const int MaxStoredTextLength = 1_000_000;
     public static Uri RelayUri(string text, bool localTest = false)
     {
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri) ||
