@@ -322,6 +322,7 @@ public sealed class ChatEngine : IAsyncDisposable
                 async (text, sources, searches) =>
                 {
                     job.LiveCheckpoint = text;
+                    job.LiveReasoningCheckpoint = stream.ReasoningLength;
                     job.LiveSourceCheckpoint = sources.Length;
                     job.LiveSearchCheckpoint = searches.Length;
                     ChatRecord live;
@@ -356,7 +357,7 @@ public sealed class ChatEngine : IAsyncDisposable
         {
             // For the storage-limit error, the reply and reasoning are cut to the limit and kept
             // as Live. SaveRecoveredAsync can then store them.
-            if (error is not OperationCanceledException && error.Message.Contains("未保存该回复") && job.Live is null)
+            if (error is not OperationCanceledException && error.Message.Contains("未保存该回复"))
             {
                 job.Live = new()
                 {

@@ -14,9 +14,9 @@ namespace ChatAIBox.Core;
 public interface IAppStorage
 {
     bool IsPhone { get; }
-    Task<Settings> ReadSettingsAsync();
+    Task<Settings?> ReadSettingsAsync();
     Task SaveSettingsAsync(Settings value);
-    Task<AppState> ReadStateAsync();
+    Task<AppState?> ReadStateAsync();
     Task SaveStateAsync(AppState state);
 }
 

@@ -58,7 +58,7 @@ public sealed class ModelClient
     /// Builds the request from the prepared messages and streams it. Each raw chunk is parsed here
     /// first, so error frames stop the run, then handed to content; new or changed search traces
     /// are reported, and live snapshots that changed are handed to checkpoint, with deferContext
-    /// at most every five seconds instead of after every chunk.
+    /// at most every five seconds instead of after every chunk, and once more at the end.
     /// </summary>
     public async Task StreamAsync(JsonArray messages, string model, Provider provider, Func<string, Task> content,
         Func<string, string, Task> searching, Func<string, bool, Task> searched, Func<SearchVerify, Task> verify,
@@ -91,6 +91,8 @@ public sealed class ModelClient
             saved.Restart();
             if (await live().ConfigureAwait(false) is { } snapshot) await checkpoint(snapshot.Content, snapshot.Sources, snapshot.Searches).ConfigureAwait(false);
         }, parser, token).ConfigureAwait(false);
+        // The last snapshot is always handed on, so a deferred checkpoint is never lost.
+        if (await live().ConfigureAwait(false) is { } last) await checkpoint(last.Content, last.Sources, last.Searches).ConfigureAwait(false);
     }
 
     private async Task StreamAsync(JsonObject body, string? providerId, Func<string, Task> feed, ChatStream stream, CancellationToken token)

@@ -1,0 +1,52 @@
+/*
+ * Stand-in for the model provider's OpenAI-style HTTP API (which cannot be reached here), for the
+ * tests and the example. POST {base}/chat/completions answers from the request it gets: the reply
+ * repeats the last user message and counts the messages, as an SSE stream ending with
+ * "data: [DONE]" when "stream" is true, else as one JSON reply. POST {base}/audio/transcriptions
+ * reads the multipart upload and reports its size and model. Listens on 127.0.0.1 at the given port.
+ */
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ChatAIBox.Stubs;
+
+public static class ModelServer
+{
+    public static WebApplication Start(int port)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        builder.Logging.ClearProviders();
+        var app = builder.Build();
+        app.MapPost("/v1/chat/completions", async (HttpContext context) =>
+        {
+            if (context.Request.Headers.Authorization.ToString() is not { Length: > 7 } auth || !auth.StartsWith("Bearer ")) return Results.Unauthorized();
+            var body = JsonNode.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync())!.AsObject();
+            var messages = body["messages"]!.AsArray();
+            var last = messages.LastOrDefault(m => m?["role"]?.ToString() == "user")?["content"];
+            var text = last is JsonArray parts ? string.Join(" ", parts.Select(p => p?["text"]?.ToString()).Where(t => t != null)) : last?.ToString() ?? "";
+            var reply = $"Reply to \"{text}\" after {messages.Count} messages from {body["model"]}";
+            if (body["stream"]?.GetValue<bool>() != true)
+                return Results.Json(new { choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = "stop" } } });
+            context.Response.ContentType = "text/event-stream";
+            async Task Send(object delta, string? finish = null)
+            {
+                await context.Response.WriteAsync("data: " + JsonSerializer.Serialize(new { choices = new[] { new { index = 0, delta, finish_reason = finish } } }) + "\n\n");
+                await context.Response.Body.FlushAsync();
+            }
+            if (body["thinking"]?["type"]?.ToString() == "enabled") await Send(new { reasoning_content = $"Reading {messages.Count} messages. " });
+            foreach (var word in reply.Split(' ')) await Send(new { content = word + " " });
+            await Send(new { }, "stop");
+            await context.Response.WriteAsync("data: [DONE]\n\n");
+            return Results.Empty;
+        });
+        app.MapPost("/v1/audio/transcriptions", async (HttpRequest request) =>
+        {
+            var form = await request.ReadFormAsync();
+            var file = form.Files.FirstOrDefault();
+            return file == null ? Results.BadRequest() : Results.Json(new { text = $"{file.Length} bytes of {file.ContentType} heard by {form["model"]}" });
+        });
+        app.StartAsync().GetAwaiter().GetResult();
+        return app;
+    }
+}
