@@ -2,7 +2,7 @@
  * Stand-in for the model provider's OpenAI-style HTTP API (which cannot be reached here), for the
  * tests and the example. POST {base}/chat/completions answers from the request it gets: the reply
  * repeats the last user message and counts the messages, as an SSE stream ending with
- * "data: [DONE]" when "stream" is true, else as one JSON reply. POST {base}/audio/transcriptions
+ * "data: [DONE]" when "stream" is true, else as one JSON reply, cut to max_completion_tokens or max_tokens. POST {base}/audio/transcriptions
  * reads the multipart upload and reports its size and model. Listens on 127.0.0.1 at the given port.
  */
 using System.Text.Json;
@@ -26,6 +26,8 @@ public static class ModelServer
             var last = messages.LastOrDefault(m => m?["role"]?.ToString() == "user")?["content"];
             var text = last is JsonArray parts ? string.Join(" ", parts.Select(p => p?["text"]?.ToString()).Where(t => t != null)) : last?.ToString() ?? "";
             var reply = $"Reply to \"{text}\" after {messages.Count} messages from {body["model"]}";
+            // The output limit counts four characters a token.
+            if ((body["max_completion_tokens"] ?? body["max_tokens"])?.GetValue<int>() * 4 is int limit && reply.Length > limit) reply = reply[..limit];
             if (body["stream"]?.GetValue<bool>() != true)
                 return Results.Json(new { choices = new[] { new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = "stop" } } });
             context.Response.ContentType = "text/event-stream";

@@ -21,9 +21,9 @@ public static class Kit
 
     public static string Folder() => Directory.CreateTempSubdirectory("chataibox-").FullName;
 
-    public static Settings Stub(this Settings settings, int window = 65536, string key = "k") => settings with
+    public static Settings Stub(this Settings settings, int window = 65536, int output = 1024) => settings with
     {
-        Providers = [new Provider { Id = "stub", Name = "Stub", BaseUrl = $"http://127.0.0.1:{ModelPort}/v1", ApiKey = key, Models = ["stub-model"], ContextWindow = window, MaxOutputTokens = 1024 }],
+        Providers = [new Provider { Id = "stub", Name = "Stub", BaseUrl = $"http://127.0.0.1:{ModelPort}/v1", ApiKey = "k", Models = ["stub-model"], ContextWindow = window, MaxOutputTokens = output }],
         ActiveProviderId = "stub", Model = "stub-model"
     };
 

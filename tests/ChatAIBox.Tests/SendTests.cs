@@ -64,7 +64,7 @@ public class SendTests
     [Fact]
     public async Task AReplyPastTheStorageLimitIsKeptOnlyOnRequest()
     {
-        await using var engine = await Kit.Engine(change: s => s.Stub(window: 2097152));
+        await using var engine = await Kit.Engine(change: s => s.Stub(window: 2097152, output: 393216));
         var id = await engine.SendAsync(null, new string('x', NetworkPolicy.MaxStoredTextLength), [], thinking: false);
         var job = await engine.Done(id);
         Assert.Contains("未保存该回复", job.Error);
