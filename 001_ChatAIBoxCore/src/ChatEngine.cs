@@ -45,7 +45,7 @@ public sealed class ChatEngine : IAsyncDisposable
     {
         this.storage = storage;
         Settings = settings;
-        Store = new(state, storage.SaveStateAsync);
+        Store = new(state, storage.SaveStateAsync, storage.ReplacementBackup, id => Jobs.TryGetValue(id, out var job) && job.Busy);
         Sync = new(Store, () => Settings, storage.IsPhone, id => Jobs.TryGetValue(id, out var job) && job.Busy);
         Models = new(() => Settings, !storage.IsPhone);
         Store.Changed += Notify;

@@ -18,6 +18,8 @@ public interface IAppStorage
     Task SaveSettingsAsync(Settings value);
     Task<AppState?> ReadStateAsync();
     Task SaveStateAsync(AppState state);
+    /// <summary>On the phone, keeps a chat's records before sync replaces that chat; null refuses replacements.</summary>
+    Func<AppState, Task>? ReplacementBackup => null;
 }
 
 /// <summary>AES-GCM 用于两端自行生成和保存的 64 位密钥；中继服务器只接收密文。</summary>
