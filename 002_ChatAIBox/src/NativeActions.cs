@@ -269,3 +269,11 @@ public static class NativeActions
         }
     }
 }
+
+/// <summary>
+/// A voice recording in progress: StopAsync ends it and returns the WAV bytes.
+/// </summary>
+public interface IRecording : IAsyncDisposable
+{
+    Task<byte[]> StopAsync();
+}

@@ -27,3 +27,16 @@ public static class WindowExtensions
 if (appWindow.Title == "WinUI Desktop") appWindow.Title = "ChatAIBox";
     }
 }
+
+/// <summary>
+/// The entry point: sets the log level and starts the application on this thread.
+/// </summary>
+public static class Program
+{
+    [STAThread]
+    public static void Main()
+    {
+        App.InitializeLogging();
+        Application.Start(_ => new App());
+    }
+}
