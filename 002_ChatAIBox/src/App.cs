@@ -109,6 +109,7 @@ namespace ChatAIBox
         protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
         {
             MainWindow = new Microsoft.UI.Xaml.Window { Title = "ChatAIBox" };
+            MainWindow.SetWindowIcon();
             var page = new MainPage();
             MainWindow.Content = page;
 

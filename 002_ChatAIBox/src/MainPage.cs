@@ -175,7 +175,7 @@ public sealed class MainPage : Page
             {
                 if (!cards.TryGetValue(row.Id, out var card))
                     cards[row.Id] = card = new MessageCard(row, engine.Settings.FontSize, SpeakAsync, ShowError, FetchAsync,
-                        row.Role == "user" ? RetryAsync : null, null, AddFilesAsync, null, delta => scroller.ChangeView(null, scroller.VerticalOffset + delta, null));
+                        row.Role == "user" ? RetryAsync : null!, null!, AddFilesAsync, null!, delta => scroller.ChangeView(null, scroller.VerticalOffset + delta, null));
                 messages.Children.Add(card);
             }
         }
@@ -348,9 +348,18 @@ public sealed class MainPage : Page
         TextBox Field(string header, string value) { var box = new TextBox { Header = header, Text = value }; panel.Children.Add(box); return box; }
         ComboBox Choice(string header, string value, params string[] options) { var box = new ComboBox { Header = header, ItemsSource = options, SelectedItem = value, HorizontalAlignment = HorizontalAlignment.Stretch }; panel.Children.Add(box); return box; }
         ToggleSwitch Switch(string header, bool value) { var toggle = new ToggleSwitch { Header = header, IsOn = value }; panel.Children.Add(toggle); return toggle; }
+        // The provider box also takes a new id, which adds a provider with the fields below.
         var providerId = Choice("提供方", settings.ActiveProviderId, new[] { "deepseek" }.Concat(settings.Providers.Select(p => p.Id)).Distinct().ToArray());
+        providerId.IsEditable = true;
         var baseUrl = Field("接口地址（非 deepseek）", provider.BaseUrl);
         var apiKey = Field("API Key", provider.ApiKey);
+        var models = Field("模型列表（逗号分隔）", string.Join(", ", provider.Models ?? []));
+        var thinkingMode = Choice("思考参数", provider.Thinking, "deepseek", "effort", "none");
+        var contextWindow = Field("上下文窗口（tokens）", provider.ContextWindow.ToString());
+        var maxOutput = Field("最大输出（tokens）", provider.MaxOutputTokens.ToString());
+        var vision = Switch("支持图像", provider.Vision);
+        var webSearch = Switch("支持联网搜索", provider.Search);
+        var asrModel = Field("语音识别模型", provider.AsrModel);
         var model = Field("模型", settings.Model);
         var proxy = Field("代理", settings.Proxy);
         var autoCompress = Switch("自动压缩上下文", settings.AutoCompress);
@@ -377,13 +386,24 @@ public sealed class MainPage : Page
         panel.Children.Add(fontButton);
         var dialog = new ContentDialog { Title = "设置", Content = new ScrollViewer { Content = panel, MaxHeight = 560 }, PrimaryButtonText = "保存", CloseButtonText = "取消", XamlRoot = XamlRoot };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        var active = providerId.SelectedItem as string ?? settings.ActiveProviderId;
-        var edited = active == "deepseek" ? null : settings.Provider(active) with { BaseUrl = baseUrl.Text.Trim(), ApiKey = apiKey.Text.Trim() };
+        var active = providerId.Text.Trim();
+        var edited = (settings.Providers.FirstOrDefault(p => p.Id == active) ?? new Provider { Id = active, Name = active }) with
+        {
+            BaseUrl = baseUrl.Text.Trim(),
+            ApiKey = apiKey.Text.Trim(),
+            Models = models.Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            Thinking = thinkingMode.SelectedItem as string ?? provider.Thinking,
+            ContextWindow = int.TryParse(contextWindow.Text, out var window) ? window : provider.ContextWindow,
+            MaxOutputTokens = int.TryParse(maxOutput.Text, out var output) ? output : provider.MaxOutputTokens,
+            Vision = vision.IsOn,
+            Search = webSearch.IsOn,
+            AsrModel = asrModel.Text.Trim()
+        };
         await engine.SaveSettingsAsync(settings with
         {
             ActiveProviderId = active,
             ApiKey = active == "deepseek" ? apiKey.Text.Trim() : settings.ApiKey,
-            Providers = edited is null ? settings.Providers : settings.Providers.Select(p => p.Id == active ? edited : p).ToArray(),
+            Providers = active == "deepseek" ? settings.Providers : settings.Providers.Where(p => p.Id != active).Append(edited).ToArray(),
             Model = model.Text.Trim(),
             Proxy = proxy.Text.Trim(),
             AutoCompress = autoCompress.IsOn,

@@ -36,6 +36,7 @@ public static class Program
     [STAThread]
     public static void Main()
     {
+        WinRT.ComWrappersSupport.InitializeComWrappers();
         App.InitializeLogging();
         Application.Start(_ => new App());
     }
