@@ -239,11 +239,16 @@ public sealed class MainPage : Page
                 var document = Documents.Read(file.Name, await NativeActions.FileBytesAsync(file, Documents.MaxBytes));
                 entry = (new(document.Id, document.Name, $"{document.Text.Length} 字"), document, null);
             }
-            attachments.Add(entry);
-            var chip = new Button { Content = entry.View.Name + " · " + entry.View.Detail + " ✕", FontSize = 11 };
-            chip.Click += (_, _) => { attachments.Remove(entry); strip.Children.Remove(chip); };
-            strip.Children.Add(chip);
+            Attach(entry);
         }
+    }
+
+    private void Attach((ComposerAttachment View, DocumentAttachment? Document, ImageAttachment? Image) entry)
+    {
+        attachments.Add(entry);
+        var chip = new Button { Content = entry.View.Name + " · " + entry.View.Detail + " ✕", FontSize = 11 };
+        chip.Click += (_, _) => { attachments.Remove(entry); strip.Children.Remove(chip); };
+        strip.Children.Add(chip);
     }
 
     /// <summary>
@@ -261,9 +266,7 @@ public sealed class MainPage : Page
                 var bytes = new byte[stream.Size];
                 await stream.AsStreamForRead().ReadExactlyAsync(bytes);
                 var image = await BitmapTools.ChatImageAsync(bytes, "clipboard.png");
-                var entry = (new ComposerAttachment(image.Id, image.Name, $"{image.Width}×{image.Height}"), (DocumentAttachment?)null, (ImageAttachment?)image);
-                attachments.Add(entry);
-                strip.Children.Add(new TextBlock { Text = image.Name, FontSize = 11 });
+                Attach((new(image.Id, image.Name, $"{image.Width}×{image.Height}"), null, image));
             });
         else input.InsertText(await NativeActions.PasteAsync());
     }

@@ -4,7 +4,7 @@
 (() => {
   const post = message => window.chrome?.webview?.postMessage(message);
   const content = document.getElementById('content');
-  const height = () => Math.ceil(document.documentElement.scrollHeight);
+  const height = () => Math.ceil(content.getBoundingClientRect().height);
   let images = 0;
   window.nativeRender = ({ markdown, dark, fontSize, version }) => {
     try {
@@ -40,7 +40,7 @@
     const image = content.querySelector(`img[data-id="${id}"]`);
     if (image) image.src = url;
   };
-  new ResizeObserver(() => post({ type: 'height', value: height() })).observe(document.body);
+  new ResizeObserver(() => post({ type: 'height', value: height() })).observe(content);
   document.addEventListener('click', event => {
     const link = event.target.closest('a[href]');
     if (!link) return;
