@@ -3,7 +3,8 @@
  * right the drag region, the open chat's messages as MessageCards, its job status, the attachment
  * strip and the MarkdownInput composer with its buttons. It takes the engine from App.EngineAsync
  * and redraws from the store and the jobs whenever the engine reports a change. Settings, import,
- * backup and manual compression open from the toolbar; closing stops replies and disposes the engine.
+ * backup and deletion open from the side bar, manual compression from the composer; a chosen
+ * background picture lies behind it all. Closing stops replies and disposes the engine.
  */
 using System;
 using System.Collections.Generic;
@@ -37,6 +38,7 @@ public sealed class MainPage : Page
     private readonly Button voice = new() { Content = "语音" };
     private readonly CheckBox web = new() { Content = "联网", IsChecked = true };
     private readonly CheckBox thinking = new() { Content = "思考", IsChecked = true };
+    private readonly Grid root = new();
     private readonly Dictionary<string, MessageCard> cards = [];
     private readonly List<(ComposerAttachment View, DocumentAttachment? Document, ImageAttachment? Image)> attachments = [];
     private ChatEngine? engine;
@@ -94,7 +96,6 @@ public sealed class MainPage : Page
             await Guard(SendAsync);
         };
 
-        var root = new Grid();
         root.ColumnDefinitions.Add(new() { Width = GridLength.Auto }); root.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         root.Children.Add(list);
         Grid.SetColumn(main, 1); root.Children.Add(main);
@@ -138,9 +139,24 @@ public sealed class MainPage : Page
         FontFamily = FontService.Resolve(settings);
         NativeWindowAppearance.Apply(App.MainWindow, settings, ActualTheme == ElementTheme.Dark, this);
         NativeActions.EnsureBackgroundSync(settings.SyncEnabled);
+        _ = Guard(ApplyBackgroundAsync);
         // Cards keep the font size they were built with, so they are built again.
         cards.Clear(); messages.Children.Clear();
         Refresh();
+    }
+
+    private static string Backgrounds => Path.Combine(App.Storage.Root, "backgrounds");
+
+    /// <summary>
+    /// Shows the chosen picture behind the page, blurred and faded as the settings say.
+    /// </summary>
+    private async Task ApplyBackgroundAsync()
+    {
+        var settings = engine!.Settings;
+        var file = Path.Combine(Backgrounds, settings.BackgroundId);
+        if (!Guid.TryParse(settings.BackgroundId, out _) || !File.Exists(file)) { root.Background = null; return; }
+        var image = await MarkdownView.ImageSourceAsync(await BitmapTools.BlurAsync(await File.ReadAllBytesAsync(file), settings.BackgroundBlur));
+        root.Background = new ImageBrush { ImageSource = image, Stretch = Stretch.UniformToFill, Opacity = settings.BackgroundOpacity / 100.0 };
     }
 
     /// <summary>
@@ -387,6 +403,23 @@ public sealed class MainPage : Page
             fontButton.Content = "导入字体：" + family;
         });
         panel.Children.Add(fontButton);
+        var background = (Id: settings.BackgroundId, Name: settings.BackgroundName);
+        var backgroundButton = new Button { Content = "背景图片：" + settings.BackgroundName };
+        backgroundButton.Click += async (_, _) => await Guard(async () =>
+        {
+            var file = await NativeActions.PickFileAsync(".png", ".jpg", ".jpeg", ".webp");
+            if (file is null) return;
+            var id = Guid.NewGuid().ToString();
+            Directory.CreateDirectory(Backgrounds);
+            await File.WriteAllBytesAsync(Path.Combine(Backgrounds, id), await NativeActions.FileBytesAsync(file, Documents.MaxBytes));
+            background = (id, file.Name);
+            backgroundButton.Content = "背景图片：" + file.Name;
+        });
+        var noBackground = new Button { Content = "移除背景图片" };
+        noBackground.Click += (_, _) => { background = ("", ""); backgroundButton.Content = "背景图片："; };
+        panel.Children.Add(backgroundButton); panel.Children.Add(noBackground);
+        var backgroundOpacity = Field("背景不透明度（%）", settings.BackgroundOpacity.ToString());
+        var backgroundBlur = Field("背景模糊半径", settings.BackgroundBlur.ToString());
         var dialog = new ContentDialog { Title = "设置", Content = new ScrollViewer { Content = panel, MaxHeight = 560 }, PrimaryButtonText = "保存", CloseButtonText = "取消", XamlRoot = XamlRoot };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         var active = providerId.Text.Trim();
@@ -422,7 +455,11 @@ public sealed class MainPage : Page
             FontSize = double.TryParse(fontSize.Text, out var size) ? size : settings.FontSize,
             FontFileId = font.Id,
             FontFamily = font.Family,
-            FontFileName = font.Name
+            FontFileName = font.Name,
+            BackgroundId = background.Id,
+            BackgroundName = background.Name,
+            BackgroundOpacity = int.TryParse(backgroundOpacity.Text, out var opacity) ? opacity : settings.BackgroundOpacity,
+            BackgroundBlur = int.TryParse(backgroundBlur.Text, out var blur) ? blur : settings.BackgroundBlur
         });
     }
 
