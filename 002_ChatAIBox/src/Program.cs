@@ -29,7 +29,8 @@ if (appWindow.Title == "WinUI Desktop") appWindow.Title = "ChatAIBox";
 }
 
 /// <summary>
-/// The entry point: sets the log level and starts the application on this thread.
+/// The entry point: sets the log level and starts the application on this thread, with the UI
+/// thread's synchronization context.
 /// </summary>
 public static class Program
 {
@@ -38,6 +39,11 @@ public static class Program
     {
         WinRT.ComWrappersSupport.InitializeComWrappers();
         App.InitializeLogging();
-        Application.Start(_ => new App());
+        Application.Start(_ =>
+        {
+            // Awaits on the UI thread continue on it, as in the Main that a XAML build generates.
+            SynchronizationContext.SetSynchronizationContext(new Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()));
+            new App();
+        });
     }
 }
