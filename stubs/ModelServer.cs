@@ -3,7 +3,9 @@
  * tests and the example. POST {base}/chat/completions answers from the request it gets: the reply
  * repeats the last user message and counts the messages, as an SSE stream ending with
  * "data: [DONE]" when "stream" is true, else as one JSON reply, cut to max_completion_tokens or max_tokens. POST {base}/audio/transcriptions
- * reads the multipart upload and reports its size and model. Listens on 127.0.0.1 at the given port.
+ * reads the multipart upload and reports its size and model. POST {base}/audio/speech stands in for
+ * a speech service: silent MP3 whose length follows the input and the speed. Listens on 127.0.0.1
+ * at the given port.
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -47,6 +49,18 @@ public static class ModelServer
             var form = await request.ReadFormAsync();
             var file = form.Files.FirstOrDefault();
             return file == null ? Results.BadRequest() : Results.Json(new { text = $"{file.Length} bytes of {file.ContentType} heard by {form["model"]}" });
+        });
+        // No synthesis: silent MPEG-1 Layer III frames (128 kbit/s, 44.1 kHz, mono; 417 bytes and
+        // 26 ms each), eight a character of input at speed 1, fewer when faster.
+        app.MapPost("/v1/audio/speech", async (HttpRequest request) =>
+        {
+            var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())!.AsObject();
+            var input = body["input"]?.ToString() ?? "";
+            if (input.Length == 0) return Results.BadRequest();
+            var frames = (int)Math.Ceiling(input.Length * 8 / (body["speed"]?.GetValue<double>() ?? 1));
+            var audio = new byte[frames * 417];
+            for (var i = 0; i < audio.Length; i += 417) new byte[] { 0xFF, 0xFB, 0x90, 0xC0 }.CopyTo(audio, i);
+            return Results.Bytes(audio, "audio/mpeg");
         });
         app.StartAsync().GetAwaiter().GetResult();
         return app;

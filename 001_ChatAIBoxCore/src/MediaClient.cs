@@ -1,9 +1,9 @@
 /*
- * Sends recorded audio for transcription and downloads images from HTTPS addresses. Each call
- * builds its own HttpClient from NetworkPolicy, using the current settings and the desktop flag.
- * Both paths cap payloads at 8 MiB: outgoing audio, and on the way in the transcription reply and
- * the image bytes. Failures surface as InvalidDataException for bad input or content, and as
- * IOException for a non-success status.
+ * Sends recorded audio for transcription, asks for text read aloud as MP3 and downloads images
+ * from HTTPS addresses. Each call builds its own HttpClient from NetworkPolicy, using the current
+ * settings and the desktop flag. Every path caps payloads at 8 MiB: outgoing audio, and on the way
+ * in the transcription reply, the speech and the image bytes. Failures surface as
+ * InvalidDataException for bad input or content, and as IOException for a non-success status.
  */
 using System.Net;
 using System.Net.Http.Headers;
@@ -46,6 +46,26 @@ public sealed class MediaClient
         var text = (await ModelClient.ReadLimitedAsync(response, 8 * 1024 * 1024, token).ConfigureAwait(false));
         // The reply must be JSON whose text field is a string.
         return JsonNode.Parse(text)?["text"]?.GetValue<string>() ?? throw new InvalidDataException("语音识别没有返回文字");
+    }
+
+    /// <summary>
+    /// Asks the active provider's speech endpoint for the text read aloud as MP3, in the voice and
+    /// at the rate the settings give (TtsRate is a percentage: 20 reads at 1.2 times the speed).
+    /// </summary>
+    public async Task<byte[]> SynthesizeAsync(string text, CancellationToken token)
+    {
+        if (string.IsNullOrWhiteSpace(text)) throw new InvalidDataException("没有可朗读的文字");
+        var s = get();
+        var provider = s.Provider(null);
+        if (provider.ApiKey.Length == 0) throw new InvalidDataException("请先填写语音服务 API Key");
+        using var client = NetworkPolicy.Client(NetworkPolicy.Proxy(s, desktop), TimeSpan.FromMinutes(3));
+        using var request = new HttpRequestMessage(HttpMethod.Post, provider.BaseUrl.TrimEnd('/') + "/audio/speech");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", provider.ApiKey);
+        var body = new JsonObject { ["input"] = text, ["voice"] = s.TtsVoice, ["speed"] = 1 + s.TtsRate / 100.0, ["response_format"] = "mp3" };
+        request.Content = new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
+        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode) throw new IOException($"语音合成失败（HTTP {(int)response.StatusCode}）");
+        return await ModelClient.ReadLimitedBytesAsync(response, 8 * 1024 * 1024, token).ConfigureAwait(false);
     }
 
     public async Task<(byte[] Bytes, string Mime)> FetchImageAsync(string address, CancellationToken token)

@@ -164,7 +164,11 @@ public sealed class ModelClient
         throw new HttpRequestException(message, null, response.StatusCode);
     }
 
+    // Decoding here is lenient, unlike the strict stream reader in StreamAsync.
     internal static async Task<string> ReadLimitedAsync(HttpResponseMessage response, int limit, CancellationToken token)
+        => Encoding.UTF8.GetString(await ReadLimitedBytesAsync(response, limit, token).ConfigureAwait(false));
+
+    internal static async Task<byte[]> ReadLimitedBytesAsync(HttpResponseMessage response, int limit, CancellationToken token)
     {
         await using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
         using var output = new MemoryStream();
@@ -177,8 +181,7 @@ public sealed class ModelClient
             if (output.Length + count > limit) throw new InvalidDataException("返回内容过大");
             output.Write(buffer, 0, count);
         }
-        // Decoding here is lenient, unlike the strict stream reader in StreamAsync.
-        return Encoding.UTF8.GetString(output.ToArray());
+        return output.ToArray();
     }
     public async Task<JsonObject> ShareAsync(string link, CancellationToken token)
     {

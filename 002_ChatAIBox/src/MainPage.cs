@@ -46,6 +46,15 @@ public sealed class MainPage : Page
     private string? chatId;
     private string listed = "";
     private IRecording? recording;
+    /// <summary>
+    /// The page scrolls along with a streamed reply until the user selects text in a card; the
+    /// next send or retry follows again.
+    /// </summary>
+    private bool following = true;
+    /// <summary>
+    /// Shown over the page while files are dragged over it or over a card's web view.
+    /// </summary>
+    private readonly Border dropHint = new() { BorderThickness = new(2), BorderBrush = new SolidColorBrush(Color.FromArgb(255, 173, 83, 44)), IsHitTestVisible = false, Visibility = Visibility.Collapsed, Child = new TextBlock { Text = "松开以添加附件", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
 
     public MainPage()
     {
@@ -99,7 +108,24 @@ public sealed class MainPage : Page
         root.ColumnDefinitions.Add(new() { Width = GridLength.Auto }); root.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         root.Children.Add(list);
         Grid.SetColumn(main, 1); root.Children.Add(main);
+        Grid.SetColumnSpan(dropHint, 2); root.Children.Add(dropHint);
         Content = root;
+        // The composer and the cards handle drags themselves, so the page listens to handled
+        // events too.
+        AllowDrop = true;
+        AddHandler(DragOverEvent, new DragEventHandler((_, e) =>
+        {
+            if (!e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems)) return;
+            e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy;
+            ShowDrag(true);
+        }), true);
+        AddHandler(DragLeaveEvent, new DragEventHandler((_, _) => ShowDrag(false)), true);
+        AddHandler(DropEvent, new DragEventHandler(async (_, e) =>
+        {
+            ShowDrag(false);
+            if (e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems))
+                await Guard(async () => await AddFilesAsync((await e.DataView.GetStorageItemsAsync()).OfType<StorageFile>().ToArray()));
+        }), true);
         Loaded += async (_, _) => await Guard(StartAsync);
     }
 
@@ -115,6 +141,8 @@ public sealed class MainPage : Page
         try { await action(); }
         catch (Exception exception) { ShowError(exception.Message); }
     }
+
+    private void ShowDrag(bool active) => dropHint.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
 
     public void ShowError(string message)
     {
@@ -191,17 +219,21 @@ public sealed class MainPage : Page
             {
                 if (!cards.TryGetValue(row.Id, out var card))
                     cards[row.Id] = card = new MessageCard(row, engine.Settings.FontSize, SpeakAsync, ShowError, FetchAsync,
-                        row.Role == "user" ? RetryAsync : null!, null!, AddFilesAsync, null!, delta => scroller.ChangeView(null, scroller.VerticalOffset + delta, null));
+                        row.Role == "user" ? RetryAsync : null!, () => following = false, AddFilesAsync, ShowDrag, delta => scroller.ChangeView(null, scroller.VerticalOffset + delta, null));
                 messages.Children.Add(card);
             }
         }
         foreach (var row in rows) cards[row.Id].Update(row);
         var busy = job?.Busy == true;
         send.Content = busy ? "停止" : "发送";
-        recovered.Visibility = job is { Busy: false, Live: not null } ? Visibility.Visible : Visibility.Collapsed;
-        var sync = engine.Settings.SyncEnabled ? engine.Sync.Connection.Connected ? engine.Sync.Connection.PhoneOnline ? "手机在线" : "已连接" : "同步未连接 " + engine.Sync.Error : "";
+        // Only the reply kept past the storage limit carries a revision and can be stored; a reply
+        // cut by 停止 has none.
+        recovered.Visibility = job is { Busy: false, Live.Rev.Length: > 0 } ? Visibility.Visible : Visibility.Collapsed;
+        // In direct mode the desktop holds no connection, only its last sync or its error.
+        var direct = engine.Sync.Error.Length > 0 ? "同步失败 " + engine.Sync.Error : engine.Sync.LastSync > 0 ? $"已同步 {DateTimeOffset.FromUnixTimeMilliseconds(engine.Sync.LastSync).ToLocalTime():HH:mm:ss}" : "正在同步";
+        var sync = !engine.Settings.SyncEnabled ? "" : engine.Settings.SyncMode == "direct" ? direct : engine.Sync.Connection.Connected ? engine.Sync.Connection.PhoneOnline ? "手机在线" : "已连接" : "同步未连接 " + engine.Sync.Error;
         status.Text = string.Join(" · ", new[] { job?.Phase, job?.ContextInfo, job?.Error, sync }.Where(s => !string.IsNullOrEmpty(s)));
-        if (busy) scroller.ChangeView(null, scroller.ScrollableHeight, null);
+        if (busy && following) scroller.ChangeView(null, scroller.ScrollableHeight, null);
     }
 
     private async Task SendAsync()
@@ -210,6 +242,7 @@ public sealed class MainPage : Page
         var documents = attachments.Where(a => a.Document is not null).Select(a => a.Document!).ToArray();
         var images = attachments.Where(a => a.Image is not null).Select(a => a.Image!).ToArray();
         var text = Documents.Compose(input.Text, documents);
+        following = true;
         chatId = await engine!.SendAsync(chatId, text, images, web.IsChecked == true, thinking.IsChecked == true);
         input.Text = "";
         attachments.Clear(); strip.Children.Clear();
@@ -219,6 +252,7 @@ public sealed class MainPage : Page
 
     private async Task RetryAsync()
     {
+        following = true;
         chatId = await engine!.SendAsync(chatId, "", [], web.IsChecked == true, thinking.IsChecked == true, retry: true);
         Refresh();
     }
@@ -226,10 +260,10 @@ public sealed class MainPage : Page
     private async Task<(byte[], string)> FetchAsync(string address) => await media!.FetchImageAsync(address, CancellationToken.None);
 
     /// <summary>
-    /// No speech service is part of this program, so reading aloud reports that instead of
-    /// playing anything.
+    /// Reads a reply aloud: the active provider's speech service turns it into MP3, which plays
+    /// until it ends.
     /// </summary>
-    private Task SpeakAsync(string text) => throw new InvalidOperationException("未配置语音合成服务");
+    private async Task SpeakAsync(string text) => await NativeActions.PlayAudioAsync(await media!.SynthesizeAsync(text, CancellationToken.None), CancellationToken.None);
 
     private async Task PickImagesAsync() => await AddFilesAsync(await NativeActions.PickImagesAsync());
     private async Task PickDocumentsAsync() => await AddFilesAsync(await NativeActions.PickDocumentsAsync());
@@ -306,7 +340,12 @@ public sealed class MainPage : Page
     private async Task CompressAsync()
     {
         if (chatId is null) throw new InvalidOperationException("请先打开一个对话");
-        var result = await engine!.ManualCompressAsync(chatId, SaveBackupAsync);
+        var force = new CheckBox { Content = "强制执行（不等手机在线：先在电脑压缩，手机上线后再替换）" };
+        var ask = new StackPanel { Spacing = 8 };
+        ask.Children.Add(new TextBlock { Text = "压缩前会自动备份本对话原文，手机上的本对话将被替换为压缩后的版本。确定压缩？", TextWrapping = TextWrapping.Wrap });
+        ask.Children.Add(force);
+        if (await Confirm("压缩上下文", ask) != ContentDialogResult.Primary) return;
+        var result = await engine!.ManualCompressAsync(chatId, SaveBackupAsync, force.IsChecked == true);
         ShowError("");
         status.Text = result.Queued ? $"已压缩 {result.Covered} 条，等待手机在线后替换 · 备份：{result.BackupPath}" : $"已压缩 {result.Covered} 条 · 备份：{result.BackupPath}";
     }
@@ -327,18 +366,25 @@ public sealed class MainPage : Page
     private async Task BackupAsync() => await NativeActions.SaveTextAsync($"ChatAIBox-{DateTime.Now:yyyyMMdd}.json", Json.Write(engine!.Store.Snapshot()));
 
     /// <summary>
-    /// Reads a backup file, or a shared chat (a JSON object that is not a backup), and merges it.
+    /// Reads a shared chat from its link, or else a backup file or a saved shared chat (a JSON
+    /// object that is not a backup), and merges it; an imported shared chat opens.
     /// </summary>
     private async Task ImportAsync()
     {
-        var file = await NativeActions.PickFileAsync(".json");
-        if (file is null) return;
-        var text = System.Text.Encoding.UTF8.GetString(await NativeActions.FileBytesAsync(file, Limits.MaxEnvelopeBytes));
-        // A backup is the program's own state with its records; any other JSON object is a shared chat.
-        var payload = JsonNode.Parse(text) as JsonObject ?? throw new InvalidDataException("无法识别导入文件");
+        var link = new TextBox { Header = "分享链接（留空则选择 JSON 文件）" };
+        if (await Confirm("导入", link) != ContentDialogResult.Primary) return;
         ChatRecord[] records;
-        if (payload["records"] is not null) records = Importer.Backup(text);
-        else (chatId, records) = Importer.Share(payload, engine!.Store);
+        if (link.Text.Trim().Length > 0) (chatId, records) = Importer.Share(await engine!.Models.ShareAsync(link.Text, CancellationToken.None), engine.Store);
+        else
+        {
+            var file = await NativeActions.PickFileAsync(".json");
+            if (file is null) return;
+            var text = System.Text.Encoding.UTF8.GetString(await NativeActions.FileBytesAsync(file, Limits.MaxEnvelopeBytes));
+            // A backup is the program's own state with its records; any other JSON object is a shared chat.
+            var payload = JsonNode.Parse(text) as JsonObject ?? throw new InvalidDataException("无法识别导入文件");
+            if (payload["records"] is not null) records = Importer.Backup(text);
+            else (chatId, records) = Importer.Share(payload, engine!.Store);
+        }
         await engine!.Store.MergeAsync(records);
         Refresh();
     }
@@ -352,8 +398,8 @@ public sealed class MainPage : Page
         Refresh();
     }
 
-    private Task<ContentDialogResult> Confirm(string title, string text) =>
-        new ContentDialog { Title = title, Content = text, PrimaryButtonText = "确定", CloseButtonText = "取消", XamlRoot = XamlRoot }.ShowAsync().AsTask();
+    private Task<ContentDialogResult> Confirm(string title, object content) =>
+        new ContentDialog { Title = title, Content = content, PrimaryButtonText = "确定", CloseButtonText = "取消", XamlRoot = XamlRoot }.ShowAsync().AsTask();
 
     /// <summary>
     /// Edits the active provider, model, sync, compression and appearance, and saves them through
@@ -379,6 +425,17 @@ public sealed class MainPage : Page
         var vision = Switch("支持图像", provider.Vision);
         var webSearch = Switch("支持联网搜索", provider.Search);
         var asrModel = Field("语音识别模型", provider.AsrModel);
+        // Picking a known provider shows its own fields; a typed new id keeps them for the new one.
+        providerId.SelectionChanged += (_, _) =>
+        {
+            if (providerId.SelectedItem is not string id || (id != "deepseek" && settings.Providers.All(p => p.Id != id))) return;
+            var chosen = settings.Provider(id);
+            baseUrl.Text = chosen.BaseUrl; apiKey.Text = chosen.ApiKey; models.Text = string.Join(", ", chosen.Models ?? []);
+            thinkingMode.SelectedItem = chosen.Thinking; contextWindow.Text = chosen.ContextWindow.ToString(); maxOutput.Text = chosen.MaxOutputTokens.ToString();
+            vision.IsOn = chosen.Vision; webSearch.IsOn = chosen.Search; asrModel.Text = chosen.AsrModel;
+        };
+        var ttsVoice = Field("朗读音色", settings.TtsVoice);
+        var ttsRate = Field("朗读语速（%，0 为正常）", settings.TtsRate.ToString());
         var model = Field("模型", settings.Model);
         var proxy = Field("代理", settings.Proxy);
         var autoCompress = Switch("自动压缩上下文", settings.AutoCompress);
@@ -442,6 +499,8 @@ public sealed class MainPage : Page
             Providers = active == "deepseek" ? settings.Providers : settings.Providers.Where(p => p.Id != active).Append(edited).ToArray(),
             Model = model.Text.Trim(),
             Proxy = proxy.Text.Trim(),
+            TtsVoice = ttsVoice.Text.Trim(),
+            TtsRate = int.TryParse(ttsRate.Text, out var rate) ? rate : settings.TtsRate,
             AutoCompress = autoCompress.IsOn,
             SyncEnabled = syncEnabled.IsOn,
             SyncMode = syncMode.SelectedItem as string ?? settings.SyncMode,

@@ -54,17 +54,30 @@ public class ImportTests
     }
 
     [Fact]
+    public async Task ReplyIsReadAloudAsMp3ThatGrowsWithTheText()
+    {
+        await using var engine = await Kit.Engine();
+        var media = new MediaClient(() => engine.Settings, true);
+        var shorter = await media.SynthesizeAsync("短句", default);
+        var longer = await media.SynthesizeAsync("一个长一些的句子", default);
+        Assert.Equal(new byte[] { 0xFF, 0xFB }, shorter[..2]);
+        Assert.True(longer.Length > shorter.Length);
+    }
+
+    [Fact]
     public async Task MediaAndShareLinksOutsideTheRulesAreRefused()
     {
         await using var engine = await Kit.Engine();
         var media = new MediaClient(() => engine.Settings, true);
         await Assert.ThrowsAsync<InvalidDataException>(() => media.TranscribeAsync([], "audio/wav", default));
         await Assert.ThrowsAsync<InvalidDataException>(() => media.TranscribeAsync(new byte[8 * 1024 * 1024 + 1], "audio/wav", default));
+        await Assert.ThrowsAsync<InvalidDataException>(() => media.SynthesizeAsync(" ", default));
         foreach (var link in new[] { "http://images.example.com/a.png", "https://user@images.example.com/a.png", "https://localhost/a.png", "https://203.0.113.5/a.png", "not a link" })
             await Assert.ThrowsAsync<InvalidDataException>(() => media.FetchImageAsync(link, default));
         foreach (var link in new[] { "http://chat.deepseek.com/share/abcde", "https://example.com/share/abcde", "https://chat.deepseek.com:8443/share/abcde", "https://chat.deepseek.com/share/ab", "https://chat.deepseek.com/other/abcde" })
             await Assert.ThrowsAsync<InvalidDataException>(() => engine.Models.ShareAsync(link, default));
         await engine.SaveSettingsAsync(engine.Settings with { Providers = [engine.Settings.Provider() with { ApiKey = "" }] });
         await Assert.ThrowsAsync<InvalidDataException>(() => media.TranscribeAsync([1], "audio/wav", default));
+        await Assert.ThrowsAsync<InvalidDataException>(() => media.SynthesizeAsync("hi", default));
     }
 }

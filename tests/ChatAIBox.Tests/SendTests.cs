@@ -57,6 +57,7 @@ public class SendTests
         engine.Cancel(id);
         var job = await engine.Done(id);
         Assert.Equal("已停止生成", job.Error);
+        Assert.Empty(job.Live?.Rev ?? "");
         Assert.DoesNotContain(engine.Store.Messages(id), m => m.Role == "assistant" && m.Content.Length > 0);
         await engine.StopGenerationAsync();
     }
@@ -69,9 +70,19 @@ public class SendTests
         var job = await engine.Done(id);
         Assert.Contains("未保存该回复", job.Error);
         Assert.DoesNotContain(engine.Store.Messages(id), m => m.Role == "assistant");
+        Assert.NotEmpty(job.Live!.Rev);
         await engine.SaveRecoveredAsync(id);
         Assert.Equal("", job.Error);
         Assert.Contains(engine.Store.Messages(id), m => m.Role == "assistant");
+    }
+
+    [Fact]
+    public void EachProviderIdGivesItsOwnFields()
+    {
+        var settings = new Settings { ApiKey = "top" }.Stub();
+        Assert.Equal("top", settings.Provider("deepseek").ApiKey);
+        Assert.Equal($"http://127.0.0.1:{Kit.ModelPort}/v1", settings.Provider("stub").BaseUrl);
+        Assert.Throws<InvalidDataException>(() => settings.Provider("missing"));
     }
 
     [Fact]

@@ -34,6 +34,7 @@ public class SyncTests
         var id = await Chat(desktop);
         await Until(() => phone.Store.Messages(id).Length == 2);
         Assert.Equal(desktop.Store.Messages(id).Select(m => m.Content), phone.Store.Messages(id).Select(m => m.Content));
+        await Until(() => desktop.Sync.LastSync > 0, desktop);
 
         var result = await desktop.ManualCompressAsync(id, _ => Task.FromResult("/backup.json"));
         Assert.False(result.Queued);
