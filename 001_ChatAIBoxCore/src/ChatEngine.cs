@@ -355,8 +355,10 @@ public sealed class ChatEngine : IAsyncDisposable
         }
         catch (Exception error)
         {
-            // For the storage-limit error, the reply and reasoning are cut to the limit and kept
-            // as Live. SaveRecoveredAsync can then store them.
+            // Busy is cleared first, as on success, so a pending PublishAsync cannot overwrite the
+            // Live set below. For the storage-limit error, the reply and reasoning are cut to the
+            // limit and kept as Live. SaveRecoveredAsync can then store them.
+            lock (job) job.Busy = false;
             if (error is not OperationCanceledException && error.Message.Contains("未保存该回复"))
             {
                 job.Live = new()
@@ -375,7 +377,6 @@ public sealed class ChatEngine : IAsyncDisposable
                     Model = settings.Model
                 };
             }
-            lock (job) job.Busy = false;
             // Cancellation is reported as a stopped run rather than as the exception text.
             job.Error = error is OperationCanceledException ? "已停止生成" : error.Message;
             job.Phase = "";

@@ -153,7 +153,7 @@ public static class ContextBuilder
         // is left to summarize.
         while (!manual && keptFirst > 1 && rows.Count - keptFirst < 8)
         {
-            if (keptCost + costs[keptFirst - 1] >= budget - reserve) break;
+            if (keptCost + costs[keptFirst - 1] > budget - reserve) break;
             keptCost += costs[--keptFirst];
         }
         // Drops leading non-user rows so the kept tail starts on a user turn, but the last row is

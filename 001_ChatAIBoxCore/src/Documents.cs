@@ -116,18 +116,20 @@ public static class Documents {
     }
     static string Decode(byte[] bytes) {
         string? text = null;
-        // The UTF-32 LE mark FF FE 00 00 is tested before the UTF-16 LE mark FF FE, because it
-        // begins with the same two bytes.
-        if (bytes.AsSpan().StartsWith(new byte[] { 0xFF, 0xFE, 0, 0 })) text = new UTF32Encoding(false, true, true).GetString(bytes, 4, bytes.Length - 4);
-        else if (bytes.AsSpan().StartsWith(new byte[] { 0, 0, 0xFE, 0xFF })) text = new UTF32Encoding(true, true, true).GetString(bytes, 4, bytes.Length - 4);
-        else if (bytes.AsSpan().StartsWith(new byte[] { 0xFF, 0xFE })) text = new UnicodeEncoding(false, true, true).GetString(bytes, 2, bytes.Length - 2);
-        else if (bytes.AsSpan().StartsWith(new byte[] { 0xFE, 0xFF })) text = new UnicodeEncoding(true, true, true).GetString(bytes, 2, bytes.Length - 2);
-        else try { text = new UTF8Encoding(false, true).GetString(bytes); }
-        catch (DecoderFallbackException) {
-            // On .NET, code page 54936 is only available after this provider is registered.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            text = Encoding.GetEncoding(54936, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback).GetString(bytes);
-        }
+        try {
+            // The UTF-32 LE mark FF FE 00 00 is tested before the UTF-16 LE mark FF FE, because it
+            // begins with the same two bytes.
+            if (bytes.AsSpan().StartsWith(new byte[] { 0xFF, 0xFE, 0, 0 })) text = new UTF32Encoding(false, true, true).GetString(bytes, 4, bytes.Length - 4);
+            else if (bytes.AsSpan().StartsWith(new byte[] { 0, 0, 0xFE, 0xFF })) text = new UTF32Encoding(true, true, true).GetString(bytes, 4, bytes.Length - 4);
+            else if (bytes.AsSpan().StartsWith(new byte[] { 0xFF, 0xFE })) text = new UnicodeEncoding(false, true, true).GetString(bytes, 2, bytes.Length - 2);
+            else if (bytes.AsSpan().StartsWith(new byte[] { 0xFE, 0xFF })) text = new UnicodeEncoding(true, true, true).GetString(bytes, 2, bytes.Length - 2);
+            else try { text = new UTF8Encoding(false, true).GetString(bytes); }
+            catch (DecoderFallbackException) {
+                // On .NET, code page 54936 is only available after this provider is registered.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                text = Encoding.GetEncoding(54936, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback).GetString(bytes);
+            }
+        } catch (DecoderFallbackException error) { throw new InvalidDataException("此文件不是可读取的文本，请转换为支持的文档格式", error); }
         // NULs at the ends are rejected here too, because Read trims them only after Decode
         // returns.
         if (text.Any(c => char.IsControl(c) && c is not ('\t' or '\n' or '\f' or '\r'))) throw new InvalidDataException("此文件不是可读取的文本，请转换为支持的文档格式");
@@ -167,7 +169,7 @@ public static class Documents {
         if (entry.Length > MaxXmlBytes || (expanded += entry.Length) > MaxExpandedBytes) throw new InvalidDataException("文档解压后的内容过大，请拆分文件");
         using Stream stream = entry.Open();
         using XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaxXmlBytes });
-        return XDocument.Load(reader);
+        try { return XDocument.Load(reader); } catch (XmlException error) { throw new InvalidDataException("文档内容已损坏，无法读取，请确认文件完整", error); }
     }
     static string ReadWord(byte[] bytes) {
         using MemoryStream stream = new(bytes, false);

@@ -143,10 +143,10 @@ public sealed class SyncCoordinator(RecordStore store, Func<Settings> getSetting
             var chatIndex = replacement.FindIndex(r => r.Type == "chat" && r.Id == pending.ChatId);
             var summary = replacement[chatIndex].ContextSummary;
             // The summary is carried over only if it still matches the first Covered messages in
-            // the old order. Because revisions changed, the prefix hash is recomputed over the new
-            // records. Example: Covered 3 rehashes messages 0 to 2, and Partial takes the Rev of
-            // message 3.
-            if (summary is not null && summary.Covered <= orderedScoped.Length && summary.PrefixHash == ContextBuilder.PrefixHash(orderedScoped, summary.Covered))
+            // the old order and a Partial's message still follows them. Because revisions changed,
+            // the prefix hash is recomputed over the new records. Example: Covered 3 rehashes
+            // messages 0 to 2, and Partial takes the Rev of message 3.
+            if (summary is not null && summary.Covered <= orderedScoped.Length && (summary.Partial is null || summary.Covered < orderedScoped.Length) && summary.PrefixHash == ContextBuilder.PrefixHash(orderedScoped, summary.Covered))
                 replacement[chatIndex] = replacement[chatIndex] with
                 {
                     ContextSummary = summary with

@@ -109,7 +109,7 @@ public sealed partial class RecordStore
                 var newest = present.OrderByDescending(r => r.Rev, StringComparer.Ordinal).First().Rev;
                 if (incoming.Any(r => string.CompareOrdinal(r.Rev, newest) <= 0)) throw new InvalidDataException("替换版本必须晚于手机当前对话");
             }
-            var next = new AppState(1, DeviceId, current.Records.Where(r => !InChat(r, request.ChatId)).Concat(incoming).OrderBy(r => r.Id, StringComparer.Ordinal).ToArray());
+            var next = new AppState(1, DeviceId, current.Records.Where(r => !InChat(r, request.ChatId)).Concat(incoming).OrderBy(r => r.Id, StringComparer.Ordinal).ToArray(), current.PendingReplacements);
             if (next.Records.Length > 30000) throw new InvalidDataException("记录超过同步容量");
             // Only the chat's current rows are backed up, and this happens before persist. If
             // either call throws, the catch returns the error with the in-memory records

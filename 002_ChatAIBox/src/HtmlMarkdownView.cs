@@ -175,6 +175,7 @@ public sealed class HtmlMarkdownView : WebView2
             // startup.
             await CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 "window.nativeWheelPassthrough=true;");
+            if (current != generation || !IsLoaded) return;
             CoreWebView2.Settings.AreDevToolsEnabled = false;
             CoreWebView2.Settings.AreHostObjectsAllowed = false;
             CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;

@@ -108,7 +108,7 @@ public sealed class MarkdownInput : RichEditBox
         if (e.Key == Windows.System.VirtualKey.Z) { e.Handled = true; if ((InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0) RedoText(); else UndoText(); }
         if (e.Key == Windows.System.VirtualKey.Y) { e.Handled = true; RedoText(); }
     }
-    public void InsertText(string text) { Document.Selection.SetText(TextSetOptions.None, text); Focus(FocusState.Programmatic); }
+    public void InsertText(string text) { Document.Selection.SetText(TextSetOptions.None, text); Document.Selection.Collapse(false); Focus(FocusState.Programmatic); }
     public void UndoText() { if (undo.Count == 0) return; redo.Add(Text); var old = undo[^1]; undo.RemoveAt(undo.Count - 1); Restore(old); }
     public void RedoText() { if (redo.Count == 0) return; undo.Add(Text); var text = redo[^1]; redo.RemoveAt(redo.Count - 1); Restore(text); }
     /// <summary>
@@ -168,7 +168,7 @@ public sealed class MarkdownInput : RichEditBox
         foreach (var block in markdown.Descendants<FencedCodeBlock>()) Range(block.Span.Start, block.Span.Length).CharacterFormat.Name = OperatingSystem.IsAndroid() ? "monospace" : "Consolas";
         // Line-start markers for headings, quotes, bullets, numbered items and fence lines are
         // dimmed from the raw text, whatever the parse tree says.
-        foreach (Match m in Regex.Matches(text, @"(?m)^\s*(?:#{1,6}\s|>+\s?|[-+*]\s+|\d+[.)]\s+|`{3,}[^\r\n]*|~{3,}[^\r\n]*)")) Mark(m.Index, m.Length);
+        foreach (Match m in Regex.Matches(text, @"(?<![^\r\n])\s*(?:#{1,6}\s|>+\s?|[-+*]\s+|\d+[.)]\s+|`{3,}[^\r\n]*|~{3,}[^\r\n]*)")) Mark(m.Index, m.Length);
         // For "[ab](x)" the whole link is colored, then "[" at 0 and "](x)" from 3 (length 7 - 1 -
         // 2 = 4) are dimmed, which leaves the label plain.
         foreach (Match m in Regex.Matches(text, @"\[([^\]\r\n]+)\]\(([^)\r\n]+)\)")) { Range(m.Index, m.Length).CharacterFormat.ForegroundColor = link; Mark(m.Index, 1); Mark(m.Index + 1 + m.Groups[1].Length, m.Length - 1 - m.Groups[1].Length); }

@@ -154,21 +154,32 @@ public static class NativeActions
     public static async Task<IRecording> StartRecordingAsync()
     {
         var capture = new MediaCapture();
-        await capture.InitializeAsync(new MediaCaptureInitializationSettings
+        StorageFile? file = null;
+        try
         {
-            StreamingCaptureMode = StreamingCaptureMode.Audio
-        });
-        string directory = Path.Combine(App.Storage.Root, "temporary");
-        Directory.CreateDirectory(directory);
-        var folder = await StorageFolder.GetFolderFromPathAsync(directory);
-        var file = await folder.CreateFileAsync(Guid.NewGuid() + ".wav");
-        var profile = MediaEncodingProfile.CreateWav(AudioEncodingQuality.Low);
-        // Together these settings give 16 kHz, mono, 16-bit WAV regardless of the Low preset's
-        // defaults.
-        profile.Audio!.SampleRate = 16_000;
-        profile.Audio.ChannelCount = 1;
-        profile.Audio.BitsPerSample = 16;
-        await capture.StartRecordToStorageFileAsync(profile, file);
+            await capture.InitializeAsync(new MediaCaptureInitializationSettings
+            {
+                StreamingCaptureMode = StreamingCaptureMode.Audio
+            });
+            string directory = Path.Combine(App.Storage.Root, "temporary");
+            Directory.CreateDirectory(directory);
+            var folder = await StorageFolder.GetFolderFromPathAsync(directory);
+            file = await folder.CreateFileAsync(Guid.NewGuid() + ".wav");
+            var profile = MediaEncodingProfile.CreateWav(AudioEncodingQuality.Low);
+            // Together these settings give 16 kHz, mono, 16-bit WAV regardless of the Low
+            // preset's defaults.
+            profile.Audio!.SampleRate = 16_000;
+            profile.Audio.ChannelCount = 1;
+            profile.Audio.BitsPerSample = 16;
+            await capture.StartRecordToStorageFileAsync(profile, file);
+        }
+        catch
+        {
+            // A failed start releases the capture and removes the file it created.
+            capture.Dispose();
+            if (file is not null) await file.DeleteAsync();
+            throw;
+        }
         // The recording now owns both the capture and the file, so the caller must call StopAsync
         // or DisposeAsync to release them.
         return new WindowsRecording(capture, file);

@@ -51,6 +51,9 @@ public class AttachmentTests
         Assert.Throws<InvalidDataException>(() => Documents.Read("long.txt", Encoding.UTF8.GetBytes(new string('a', Documents.MaxCharacters + 1))));
         Assert.Throws<InvalidDataException>(() => Documents.Read("broken.pdf", [1, 2, 3]));
         Assert.Throws<InvalidDataException>(() => Documents.Read("empty.docx", Zip(("word/other.xml", "<x/>"))));
+        Assert.Throws<InvalidDataException>(() => Documents.Read("broken.docx", Zip(("word/document.xml", "<w:document"))));
+        Assert.Throws<InvalidDataException>(() => Documents.Read("odd.txt", [0x41, 0xFF, 0x42]));
+        Assert.Throws<InvalidDataException>(() => Documents.Read("half.txt", [0xFF, 0xFE, 0x41]));
         var file = new DocumentAttachment("f", "f.txt", new string('a', 1000), 1000);
         Assert.Throws<InvalidDataException>(() => Documents.Compose("p", Enumerable.Repeat(file, Documents.MaxFiles + 1).ToArray()));
         var large = file with { Text = new string('a', Documents.MaxCharacters) };

@@ -71,6 +71,7 @@ public class SendTests
         Assert.Contains("未保存该回复", job.Error);
         Assert.DoesNotContain(engine.Store.Messages(id), m => m.Role == "assistant");
         Assert.NotEmpty(job.Live!.Rev);
+        Assert.Equal(NetworkPolicy.MaxStoredTextLength, job.Live.Content.Length);
         await engine.SaveRecoveredAsync(id);
         Assert.Equal("", job.Error);
         Assert.Contains(engine.Store.Messages(id), m => m.Role == "assistant");

@@ -42,6 +42,22 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task AQueuedReplacementRunsOnceThePhoneIsReachedThoughItsPartlySummarizedMessageWasDeleted()
+    {
+        var port = Kit.FreePort();
+        await using var desktop = await Kit.Engine(change: s => s with { SyncKey = key });
+        var id = await Chat(desktop);
+        Assert.True((await desktop.ManualCompressAsync(id, _ => Task.FromResult("/backup.json"), forceOffline: true)).Queued);
+        var messages = desktop.Store.Messages(id);
+        var chat = desktop.Store.Snapshot().Records.Single(r => r.Id == id);
+        var summary = new ContextSummary("summary", 1, ContextBuilder.PrefixHash(messages, 1), new SummaryPartial(messages[1].Id, messages[1].Rev, 1));
+        await desktop.Store.MergeAsync([chat with { ContextSummary = summary, Rev = desktop.Store.NextRevision() }, messages[1] with { Deleted = true, Rev = desktop.Store.NextRevision() }]);
+        await using var phone = await Direct(true, port, key);
+        await desktop.SaveSettingsAsync(desktop.Settings with { SyncMode = "direct", SyncEnabled = true, Port = port, PeerAddress = "::1" });
+        await Until(() => desktop.Store.Snapshot().PendingReplacements is null && phone.Store.Messages(id).Length == 1, desktop);
+    }
+
+    [Fact]
     public async Task DirectSyncRefusesAWrongKey()
     {
         var port = Kit.FreePort();
@@ -87,5 +103,12 @@ public class SyncTests
         await Assert.ThrowsAsync<IOException>(() => DirectSync.ExchangeAsync(settings, request, default));
         await Assert.ThrowsAsync<IOException>(() => DirectSync.ExchangeAsync(settings, request with { Id = "stale", At = request.At - 600_000 }, default));
         Assert.Throws<InvalidDataException>(() => SyncCrypto.ValidateResponse(request with { Kind = "response" }, "another"));
+
+        AppState? persisted = null;
+        var queued = new PendingChatReplacement("other", new string('a', 64), Guid.NewGuid().ToString());
+        var phoneStore = new RecordStore(new AppState(1, "phone", [], [queued]), state => { persisted = state; return Task.CompletedTask; }, _ => Task.CompletedTask);
+        var inspection = await phoneStore.ControlAsync(new SyncMessage("request", "i", 0, [], null, "inspect-chat", "c"));
+        Assert.Null((await phoneStore.ControlAsync(new SyncMessage("request", "r", 0, [newer], null, "replace-chat", "c", inspection!.ExpectedHash)))!.Error);
+        Assert.Equal([queued], persisted!.PendingReplacements);
     }
 }
