@@ -1,7 +1,7 @@
 /*
  * Stand-in for the CSharpMath.SkiaSharp front end, which no registry here serves. The LaTeX layout
  * is the served CSharpMath.Rendering engine (package Sylinko.CSharpMath.Avalonia); this file only
- * hands its glyph paths, lines and rectangles on to an SKCanvas. Compiled into 002_ChatAIBox.
+ * hands its glyph paths, lines and rectangles on to an SKCanvas. Compiled into ChatAIBox.
  */
 using System.Drawing;
 using CSharpMath.Rendering.FrontEnd;
