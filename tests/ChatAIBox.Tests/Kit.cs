@@ -38,6 +38,8 @@ public static class Kit
     public static async Task<GenerationJob> Done(this ChatEngine engine, string chatId)
     {
         for (var i = 0; i < 400 && engine.Jobs[chatId].Busy; i++) await Task.Delay(25);
+        // Busy clears before the run stores its reply or sets its error; this waits for the rest.
+        await engine.StopGenerationAsync();
         return engine.Jobs[chatId];
     }
 }
