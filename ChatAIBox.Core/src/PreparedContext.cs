@@ -3,7 +3,6 @@
  * cache and token estimate.
  */
 using System.Text.Json.Nodes;
-using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace ChatAIBox.Core;
 
