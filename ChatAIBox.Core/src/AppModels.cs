@@ -1,7 +1,6 @@
 /*
  * Two immutable records: a titled source link and the result of a manual compression.
  */
-using System.Text.Json.Serialization;
 namespace ChatAIBox.Core;
 
 public sealed record Source(string Title, string Url);

@@ -4,9 +4,6 @@
  * context summary that can point through SummaryPartial to separately stored text. The types carry
  * no behavior; code elsewhere fills and reads them.
  */
-using System.Diagnostics.CodeAnalysis;
-using System.Text.Json.Serialization;
-
 namespace ChatAIBox.Core;
 
 /// <summary>클라이언트가 채우는 이미지 첨부(base64 dataUrl)</summary>
@@ -26,15 +23,15 @@ public sealed record SearchTrace(
     string Status,
     string? Url = null);
 
-/// <summary>분할중 요약(설계문서 §3.1) — 요약은 모델 호출 결과라 청크마다 증분 저장(§3.2)</summary>
+/// <summary>분할중 요약 — 요약은 모델 호출 결과라 청크마다 증분 저장</summary>
 public sealed record SummaryPartial(string Id, string Rev, int Offset);
 
 /// <summary>
-/// 맥락 요약(설계문서 §3.1). Partial이 있으면 요약 본문은 별도 문서(summary:{chatId})이고
-/// 이 레코드에는 참조+상태만 담긴다(§3.2).
+/// 맥락 요약. Partial이 있으면 요약 본문은 별도 문서(summary:{chatId})이고
+/// 이 레코드에는 참조+상태만 담긴다.
 /// <para>하위 호환: 요약 본문이 이 레코드 자체(Partial=null)인 레거시 분할 요약과 과소 사용
 /// 폐기본(INCOMPLETE)을 읽을 수 있어야 한다. 이 둘을 요약 문서 쪽으로 과거 이관하지 않은
-/// 이유는 코드 11 §21에 기록 — 예전 요약을 통째 입력으로 다시 돌리면 6분 타임아웃 축적이
+/// 이유: 예전 요약을 통째 입력으로 다시 돌리면 6분 타임아웃 축적이
 /// 그대로 재현되고, 요약 본문 존재=완료를 전제한 경로가 요약 문서 본체를 완료로 오판해
 /// 대화를 망가뜨린다.</para>
 /// </summary>
@@ -46,7 +43,7 @@ public sealed record ContextSummary(
     bool Manual = false);
 
 /// <summary>
-/// 채팅 DB 단일 레코드 구조(설계문서 §4.2). 제목·모델 정보를 평문으로 둔다(암호화본은
+/// 채팅 DB 단일 레코드 구조. 제목·모델 정보를 평문으로 둔다(암호화본은
 /// 별도 민감 파일). CouchDB·자체 채팅 저장소가 같은 구조를 공유하므로 Infrastructure
 /// 가 아닌 여기에 둔다.
 /// </summary>

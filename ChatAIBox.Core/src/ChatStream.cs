@@ -25,7 +25,6 @@ public sealed partial class ChatStream
 
     public string Content { get { lock (sync) return content.ToString(); } }
     public string Reasoning { get { lock (sync) return reasoning.ToString(); } }
-    public string ReasoningText => Reasoning;
     public int ReasoningLength { get { lock (sync) return reasoning.Length; } }
     public Source[] Sources { get; private set; } = [];
     public SearchTrace[] Searches { get { lock (sync) return [.. searches]; } }
@@ -77,7 +76,7 @@ public sealed partial class ChatStream
             var text = error["message"]?.ToString() ?? "流式请求失败";
             // Code and message are matched together, so a context-window overflow named in either
             // becomes the fixed CONTEXT_LIMIT message.
-            if (System.Text.RegularExpressions.Regex.IsMatch(error["code"]?.ToString() + " " + text, "context_length|context.*(window|limit)|maximum context", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(error["code"]?.ToString() + " " + text, "context_length|context.*(window|limit)|maximum context", RegexOptions.IgnoreCase))
                 text = "CONTEXT_LIMIT: 模型上下文已达到上限";
             throw new InvalidDataException(text);
         }

@@ -43,7 +43,7 @@ public sealed class MediaClient
         request.Content = form;
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw new IOException($"语音识别失败（HTTP {(int)response.StatusCode}）");
-        var text = (await ModelClient.ReadLimitedAsync(response, 8 * 1024 * 1024, token).ConfigureAwait(false));
+        var text = await ModelClient.ReadLimitedAsync(response, 8 * 1024 * 1024, token).ConfigureAwait(false);
         // The reply must be JSON whose text field is a string.
         return JsonNode.Parse(text)?["text"]?.GetValue<string>() ?? throw new InvalidDataException("语音识别没有返回文字");
     }

@@ -13,9 +13,8 @@ using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
-using Foundation=Windows.Foundation;
-using Uwu=Windows.UI;
-using Ums=Windows.UI.ViewManagement;
+using WindowsUI=Windows.UI;
+using ViewManagement=Windows.UI.ViewManagement;
 namespace ChatAIBox;
 public static class NativeWindowAppearance
 {
@@ -48,8 +47,8 @@ public static class NativeWindowAppearance
         target=window;
         // Effects are reduced for the opaque setting, for high contrast, or for the system setting
         // when Windows has transparency effects turned off.
-        bool reduced=settings.WindowBackdrop=="opaque"||new Ums.AccessibilitySettings().HighContrast||
-            settings.WindowBackdrop=="system"&&!new Ums.UISettings().AdvancedEffectsEnabled;
+        bool reduced=settings.WindowBackdrop=="opaque"||new ViewManagement.AccessibilitySettings().HighContrast||
+            settings.WindowBackdrop=="system"&&!new ViewManagement.UISettings().AdvancedEffectsEnabled;
         // The host backdrop is tried only on builds below 22000, and only counts if HostBackdrop
         // succeeds. Short-circuiting means HostBackdrop is not called at all when effects are
         // reduced or the build is newer.
@@ -70,9 +69,9 @@ public static class NativeWindowAppearance
         else window.SystemBackdrop=null;
         // Button glyphs are light on dark themes and dark otherwise. Both button backgrounds have
         // alpha 0, so they are fully transparent.
-        var foreground=dark?Uwu.Color.FromArgb(255,238,232,224):Uwu.Color.FromArgb(255,37,42,48);
-        window.AppWindow.TitleBar.ButtonForegroundColor=foreground;window.AppWindow.TitleBar.ButtonBackgroundColor=Uwu.Color.FromArgb(0,0,0,0);
-        window.AppWindow.TitleBar.ButtonInactiveBackgroundColor=Uwu.Color.FromArgb(0,0,0,0);
+        var foreground=dark?WindowsUI.Color.FromArgb(255,238,232,224):WindowsUI.Color.FromArgb(255,37,42,48);
+        window.AppWindow.TitleBar.ButtonForegroundColor=foreground;window.AppWindow.TitleBar.ButtonBackgroundColor=WindowsUI.Color.FromArgb(0,0,0,0);
+        window.AppWindow.TitleBar.ButtonInactiveBackgroundColor=WindowsUI.Color.FromArgb(0,0,0,0);
         if(!attached)
         {
             // Subclass id 1 is what WindowMessage receives as id and later passes to
@@ -282,6 +281,6 @@ public static class BitmapTools
         // The output keeps the source size. A transparent clear plus PNG encoding preserves alpha,
         // including the edges softened by the blur.
         surface.Canvas.Clear(SkiaSharp.SKColors.Transparent);surface.Canvas.DrawImage(source,0,0,paint);
-        using var snapshot=surface.Snapshot();using var png=snapshot.Encode(SkiaSharp.SKEncodedImageFormat.Png,90);var output=png.ToArray();return output;
+        using var snapshot=surface.Snapshot();using var png=snapshot.Encode(SkiaSharp.SKEncodedImageFormat.Png,90);return png.ToArray();
     });
 }
