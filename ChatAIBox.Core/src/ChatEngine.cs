@@ -261,7 +261,7 @@ public sealed class ChatEngine : IAsyncDisposable
                     history, budget, settings.AutoCompress,
                     vision, current?.ContextSummary is { Manual: true } manual ? manual : summaries.GetValueOrDefault(id) ?? current?.ContextSummary,
                     (summary, batch, token) => ContextBuilder.SummarizeAsync(Models, settings.Model, provider.Id, summary, batch,
-                        Math.Min(81_920, Math.Min(provider.MaxOutputTokens, budget / 4)), token, OnPhase),
+                        Math.Min(Limits.SummaryOutput, Math.Min(provider.MaxOutputTokens, budget / 4)), token, OnPhase),
                     PersistSummaryAsync,
                     job.Cancellation.Token,
                     progress => OnPhase($"正在压缩历史 {progress.Covered}/{progress.Total} 条" + (progress.Offset > 0 ? $"（当前消息 {progress.Offset}/{progress.TotalCharacters} 字符）" : "") + "…"),
@@ -305,9 +305,9 @@ public sealed class ChatEngine : IAsyncDisposable
                     UpdateLive();
                     return Task.CompletedTask;
                 },
-                event_ =>
+                verification =>
                 {
-                    var detail = "依据不足，正在继续检索：" + string.Join(" / ", event_.Queries.Take(3));
+                    var detail = "依据不足，正在继续检索：" + string.Join(" / ", verification.Queries.Take(3));
                     stream.AddSearch("verify", detail);
                     job.Phase = detail;
                     UpdateLive();
@@ -317,7 +317,7 @@ public sealed class ChatEngine : IAsyncDisposable
                     (stream.Content.Length, stream.ReasoningLength, stream.Sources.Length, stream.Searches.Length) ==
                         (job.LiveCheckpoint.Length, job.LiveReasoningCheckpoint, job.LiveSourceCheckpoint, job.LiveSearchCheckpoint)
                     ? null
-                    : (stream.Content.ToString(), stream.ReasoningText, stream.Sources.ToArray(), stream.Searches.ToArray())),
+                    : (stream.Content, stream.Reasoning, stream.Sources, stream.Searches)),
                 job.Cancellation.Token,
                 async (text, sources, searches) =>
                 {
@@ -329,7 +329,7 @@ public sealed class ChatEngine : IAsyncDisposable
                     lock (job) if (!job.Busy) return; else live = job.Live = new()
                     {
                         Id = answerId, Type = "message", Rev = "", ChatId = id, Role = "assistant",
-                        Content = text, Reasoning = stream.ReasoningText, Sources = stream.Sources.ToArray(), Searches = stream.Searches.ToArray(),
+                        Content = text, Reasoning = stream.Reasoning, Sources = stream.Sources, Searches = stream.Searches,
                         Created = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ProviderId = provider.Id, Model = settings.Model
                     };
                     await Store.MergeAsync(new[] { live with { Rev = Store.NextRevision() } }).ConfigureAwait(false);
@@ -369,7 +369,7 @@ public sealed class ChatEngine : IAsyncDisposable
                     ChatId = id,
                     Role = "assistant",
                     Content = stream.Content.Length <= NetworkPolicy.MaxStoredTextLength ? stream.Content : stream.Content[..NetworkPolicy.MaxStoredTextLength],
-                    Reasoning = stream.ReasoningLength <= NetworkPolicy.MaxStoredTextLength ? stream.ReasoningText : stream.ReasoningText[..NetworkPolicy.MaxStoredTextLength],
+                    Reasoning = stream.ReasoningLength <= NetworkPolicy.MaxStoredTextLength ? stream.Reasoning : stream.Reasoning[..NetworkPolicy.MaxStoredTextLength],
                     Sources = stream.Sources,
                     Searches = stream.Searches,
                     Created = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
@@ -512,8 +512,8 @@ public sealed class ChatEngine : IAsyncDisposable
             // Reserve is min(24576, MaxOutputTokens, window/4), and the budget is capped at
             // 1019904. With a 128000 window and 8192 output tokens: reserve 8192, budget 128000 −
             // 8192 − 4096 = 115712.
-            var reserve = Math.Min(24_576, Math.Min(provider.MaxOutputTokens, provider.ContextWindow / 4));
-            var budget = Math.Min(1_019_904,
+            var reserve = Math.Min(Limits.ChatOutput, Math.Min(provider.MaxOutputTokens, provider.ContextWindow / 4));
+            var budget = Math.Min(Limits.ContextBudget,
                 provider.ContextWindow - reserve - Math.Min(4096, provider.ContextWindow / 8));
 
             Status("正在手动压缩历史，原文已备份…");
@@ -523,7 +523,7 @@ public sealed class ChatEngine : IAsyncDisposable
                 messages, budget, enabled: true, includeImages: false, cache: null,
                 summarize: (summary, batch, cancellation) => ContextBuilder.SummarizeAsync(
                     Models, settings.Model, provider.Id, summary, batch,
-                    Math.Min(81_920, Math.Min(provider.MaxOutputTokens, budget / 4)), cancellation, Status),
+                    Math.Min(Limits.SummaryOutput, Math.Min(provider.MaxOutputTokens, budget / 4)), cancellation, Status),
                 checkpoint: _ => Task.CompletedTask,
                 token: job.Cancellation.Token,
                 progress: progress => Status(

@@ -89,7 +89,7 @@ public static class ContextBuilder
         Action<ContextProgress>? progress = null, bool force = false,
         int? measuredInput = null, int chunkBudget = 24000, bool manual = false)
     {
-        budget = Math.Clamp(budget, 1024, 1019904);
+        budget = Math.Clamp(budget, 1024, Limits.ContextBudget);
         var costs = rows.Select(Cost).ToArray();
         var total = costs.Sum();
         var systemEstimate = Estimate(SystemPrompt) + 8;
@@ -106,7 +106,7 @@ public static class ContextBuilder
 
         async Task Save(int count, int partial = 0)
         {
-            if (string.IsNullOrWhiteSpace(summary) || summary.Length > 1_000_000)
+            if (string.IsNullOrWhiteSpace(summary) || summary.Length > Limits.SummaryCharacters)
                 throw new InvalidDataException("历史摘要无效或超出保存容量，先前检查点已保留");
             await checkpoint(new ContextSummary(summary, count, PrefixHash(rows, count),
                 partial > 0 ? new SummaryPartial(rows[count].Id, rows[count].Rev, partial) : null, preferManual)).ConfigureAwait(false);
@@ -122,7 +122,7 @@ public static class ContextBuilder
             && !char.IsHighSurrogate((rows[cache.Covered].Content ?? "")[partial.Offset - 1]);
         // The cache is reused only if its summary estimates below 65% of the budget, its prefix
         // hash matches, and Covered is 0 only together with a valid partial.
-        if (cache is not null && !string.IsNullOrWhiteSpace(cache.Text) && cache.Text.Length <= 1_000_000 && Estimate(cache.Text) < budget * .65
+        if (cache is not null && !string.IsNullOrWhiteSpace(cache.Text) && cache.Text.Length <= Limits.SummaryCharacters && Estimate(cache.Text) < budget * .65
             && cache.Covered >= 0 && (cache.Covered > 0 || partialValid) && cache.Covered <= rows.Count && (partial is null || partialValid)
             && cache.PrefixHash == PrefixHash(rows, cache.Covered))
         {
@@ -264,7 +264,7 @@ public static class DirectSync
         // Headers are read first so the body can be read under the 96 MiB cap of ReadLimitedAsync.
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw new IOException($"手机拒绝同步（{(int)response.StatusCode}），请检查密钥与系统时间");
-        var reply = SyncCrypto.Open<SyncMessage>(Json.Read<Envelope>(await ModelClient.ReadLimitedAsync(response, 96 * 1024 * 1024, token).ConfigureAwait(false)), settings.SyncKey);
+        var reply = SyncCrypto.Open<SyncMessage>(Json.Read<Envelope>(await ModelClient.ReadLimitedAsync(response, Limits.MaxEnvelopeBytes, token).ConfigureAwait(false)), settings.SyncKey);
         // Checks the reply against this request's Id, tying each response to the message that
         // asked for it.
         SyncCrypto.ValidateResponse(reply, payload.Id);

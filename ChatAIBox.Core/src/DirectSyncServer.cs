@@ -70,7 +70,7 @@ public sealed partial class DirectSyncServer : IAsyncDisposable {
                 var head = Encoding.ASCII.GetString(data.ToArray(), 0, end).Split("\r\n");
                 foreach (var line in head.Skip(1))
                     if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line[15..].Trim());
-                if (!head[0].StartsWith("POST /sync ", StringComparison.Ordinal) || length is < 0 or > 96 * 1024 * 1024) {
+                if (!head[0].StartsWith("POST /sync ", StringComparison.Ordinal) || length is < 0 or > Limits.MaxEnvelopeBytes) {
                     await ReplyAsync(stream, 404, "{}", timeout.Token).ConfigureAwait(false);
                     return;
                 }

@@ -19,7 +19,7 @@ public static class Importer
         var state = Json.Read<AppState>(text);
         // Only schema 1 is accepted, and the 30,000 cap matches the one Share applies to the chat
         // record plus its messages.
-        if (state.Schema != 1 || state.Records.Length > 30000) throw new InvalidDataException("备份版本或大小不受支持");
+        if (state.Schema != 1 || state.Records.Length > Limits.MaxRecords) throw new InvalidDataException("备份版本或大小不受支持");
         return state.Records.Select(RecordStore.Validate).ToArray();
     }
 
@@ -47,7 +47,7 @@ public static class Importer
         }
         if (extracted.Count == 0) throw new InvalidDataException("分享中没有可导入的文字");
         // The extra one counts the chat record that heads the result.
-        if (extracted.Count + 1 > 30000) throw new InvalidDataException("分享消息过多");
+        if (extracted.Count + 1 > Limits.MaxRecords) throw new InvalidDataException("分享消息过多");
         var id = Guid.NewGuid().ToString();
         // Starting Count milliseconds back keeps every timestamp before the current time. With 3
         // messages, the chat and the first message get T-3, and the others get T-2 and T-1.

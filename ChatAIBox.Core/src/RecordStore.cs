@@ -13,6 +13,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace ChatAIBox.Core;
 
@@ -43,7 +44,7 @@ public sealed partial class RecordStore
         // Any bad entry rejects the whole state. The checks are a cap of 30000, a chat id of 1 to
         // 160 characters, a pairing hash of exactly 64 characters, a token that parses as a Guid,
         // and unique chat ids.
-        if (pendingReplacements.Length > 30000 || pendingReplacements.Any(p => p.ChatId.Length == 0 || p.ChatId.Length > 160 || p.PairingHash.Length != 64 || !Guid.TryParse(p.Token, out _)) || pendingReplacements.Select(p => p.ChatId).Distinct().Count() != pendingReplacements.Length)
+        if (pendingReplacements.Length > Limits.MaxRecords || pendingReplacements.Any(p => p.ChatId.Length == 0 || p.ChatId.Length > 160 || p.PairingHash.Length != 64 || !Guid.TryParse(p.Token, out _)) || pendingReplacements.Select(p => p.ChatId).Distinct().Count() != pendingReplacements.Length)
             throw new InvalidDataException("待覆盖任务无效");
         if (initial is not null && initial.Schema != 1) throw new InvalidDataException("备份版本不支持");
         // Validate returns a normalized copy. A later row with the same id overwrites an earlier
@@ -54,7 +55,7 @@ public sealed partial class RecordStore
             records[row.Id] = row;
             Observe(row.Rev);
         }
-        if (records.Count > 30000) throw new InvalidDataException("记录超过同步容量");
+        if (records.Count > Limits.MaxRecords) throw new InvalidDataException("记录超过同步容量");
     }
     public string DeviceId { get; }
     public long Version { get; private set; }
@@ -110,7 +111,7 @@ public sealed partial class RecordStore
                 if (incoming.Any(r => string.CompareOrdinal(r.Rev, newest) <= 0)) throw new InvalidDataException("替换版本必须晚于手机当前对话");
             }
             var next = new AppState(1, DeviceId, current.Records.Where(r => !InChat(r, request.ChatId)).Concat(incoming).OrderBy(r => r.Id, StringComparer.Ordinal).ToArray(), current.PendingReplacements);
-            if (next.Records.Length > 30000) throw new InvalidDataException("记录超过同步容量");
+            if (next.Records.Length > Limits.MaxRecords) throw new InvalidDataException("记录超过同步容量");
             // Only the chat's current rows are backed up, and this happens before persist. If
             // either call throws, the catch returns the error with the in-memory records
             // untouched.
@@ -156,7 +157,7 @@ public sealed partial class RecordStore
         // Validation runs before the gate is taken. One invalid record throws and nothing is
         // merged.
         var validated = incoming.Select(Validate).ToArray();
-        if (validated.Length > 30000) throw new InvalidDataException("同步记录过多");
+        if (validated.Length > Limits.MaxRecords) throw new InvalidDataException("同步记录过多");
         await gate.WaitAsync().ConfigureAwait(false);
         var changed = false;
         try
@@ -175,7 +176,7 @@ public sealed partial class RecordStore
                     if (!merged.TryGetValue(row.Id, out var old) || string.CompareOrdinal(row.Rev, old.Rev) > 0 || (row.Rev == old.Rev && string.CompareOrdinal(Canonical(row), Canonical(old)) > 0))
                     { merged[row.Id] = row; changed = true; }
                 }
-                if (merged.Count > 30000) throw new InvalidDataException("记录超过同步容量，请先导出备份");
+                if (merged.Count > Limits.MaxRecords) throw new InvalidDataException("记录超过同步容量，请先导出备份");
                 // Drops the entry whose token was completed and any older entry for the new
                 // pending chat, then appends the new one.
                 var pendingRows = pendingReplacements.Where(p => p.Token != completedPending && (pending is null || p.ChatId != pending.ChatId)).ToList();
@@ -223,7 +224,7 @@ public sealed partial class RecordStore
         // hash of 1 to 8 lowercase hex digits. It also needs a positive coverage or a valid
         // partial, and any partial present must be valid. A summary that fails these checks is
         // dropped, not treated as an error.
-        var validSummary = summary is { Text.Length: <= 1000000, Covered: >= 0 and <= 30000 } && (summary.Covered > 0 || partialValid) && (partialValid || partial is null) && HashPattern().IsMatch(summary.PrefixHash);
+        var validSummary = summary is { Text.Length: <= Limits.SummaryCharacters, Covered: >= 0 and <= Limits.MaxRecords } && (summary.Covered > 0 || partialValid) && (partialValid || partial is null) && HashPattern().IsMatch(summary.PrefixHash);
         var result = new ChatRecord { Id = row.Id, Rev = row.Rev, Type = row.Type, Deleted = row.Deleted, ProviderId = row.ProviderId?.Length <= 160 ? row.ProviderId : null, Model = row.Model?.Length <= 160 ? row.Model : null, Created = row.Created };
         if (row.Type == "chat") return result with { Title = Cut(row.Title ?? "新对话", 300), ContextSummary = validSummary ? summary : null };
         // Deleted message tombstones must also carry a chat id, a role and content.
@@ -272,7 +273,7 @@ public sealed partial class RecordStore
     /// Sixteen digits, a colon, then 36 characters of lowercase hex or dashes, which matches the
     /// default Guid text form used for DeviceId.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("^[0-9]{16}:[a-f0-9-]{36}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)] private static partial System.Text.RegularExpressions.Regex RevisionPattern();
-    [System.Text.RegularExpressions.GeneratedRegex("^[a-f0-9]{1,8}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)] private static partial System.Text.RegularExpressions.Regex HashPattern();
-    [System.Text.RegularExpressions.GeneratedRegex("^data:image/(png|jpeg|gif|webp);base64,[a-zA-Z0-9+/=]+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)] private static partial System.Text.RegularExpressions.Regex ImagePattern();
+    [GeneratedRegex("^[0-9]{16}:[a-f0-9-]{36}$", RegexOptions.CultureInvariant)] private static partial Regex RevisionPattern();
+    [GeneratedRegex("^[a-f0-9]{1,8}$", RegexOptions.CultureInvariant)] private static partial Regex HashPattern();
+    [GeneratedRegex("^data:image/(png|jpeg|gif|webp);base64,[a-zA-Z0-9+/=]+$", RegexOptions.CultureInvariant)] private static partial Regex ImagePattern();
 }

@@ -171,7 +171,7 @@ public sealed class RelayConnection : IAsyncDisposable
                 parts[key] = current = new();
             }
             current.Text.Append(data);
-            if (current.Text.Length > 96 * 1024 * 1024) { parts.Remove(key); throw new InvalidDataException("同步响应过大"); }
+            if (current.Text.Length > Limits.MaxEnvelopeBytes) { parts.Remove(key); throw new InvalidDataException("同步响应过大"); }
             // Only the chunk flagged end completes the text and frees the buffer slot.
             if (msg["end"]?.GetValue<bool>() == true) { complete = current.Text.ToString(); parts.Remove(key); }
         }

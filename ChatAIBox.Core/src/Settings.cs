@@ -27,7 +27,7 @@ public sealed record Settings
     public string RelayUrl { get; init; } = "";
     public string RelayAccessKey { get; init; } = "";
     public bool AutoCompress { get; init; } = true;
-    public int ContextBudget { get; init; } = 1019904;
+    public int ContextBudget { get; init; } = Limits.ContextBudget;
     public Provider[] Providers { get; init; } = [];
     public string ActiveProviderId { get; init; } = "deepseek";
     public string Theme { get; init; } = "system"; // system | light | dark
