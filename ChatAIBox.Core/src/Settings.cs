@@ -53,5 +53,5 @@ public sealed record Settings
         => (id ?? ActiveProviderId) == "deepseek"
             ? new Provider { ApiKey = ApiKey }
             : Providers.FirstOrDefault(p => p.Id == (id ?? ActiveProviderId))
-                ?? throw new System.IO.InvalidDataException("提供方尚未配置");
+                ?? throw new InvalidDataException("提供方尚未配置");
 }

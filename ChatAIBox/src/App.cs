@@ -5,38 +5,8 @@
  * constructor shows unhandled exceptions on that page. EngineAsync gives every caller the same
  * engine creation task, built from Storage.
  */
-#pragma warning disable 105
-using System;
-using System.Runtime.InteropServices;
-using WinRT;
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.Runtime.CompilerServices;
-using System.Threading.Tasks;
-using Windows.Foundation;
-using Windows.Foundation.Collections;
-using Windows.UI;
 using Microsoft.Extensions.Logging;
-using Microsoft.UI.Dispatching;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Automation.Peers;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Documents;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Interop;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Navigation;
-using Microsoft.UI.Xaml.Shapes;
-using Xaml = Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Markup;
-#pragma warning restore CS0105
 
-#pragma warning disable 105
 namespace ChatAIBox
 {
     /// <summary>
@@ -160,4 +130,3 @@ namespace ChatAIBox
         }
     }
 }
-#pragma warning restore 105
