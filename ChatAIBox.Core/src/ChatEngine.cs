@@ -563,10 +563,10 @@ public sealed class ChatEngine : IAsyncDisposable
             // From here on the phone holds the new chat, so a later failure is reported
             // differently. The local merge stores the returned records and passes the token of any
             // pending replacement for this chat.
-            var lease = await synchronization.ReplaceAsync(replacement.ToArray(), job.Cancellation.Token).ConfigureAwait(false);
+            var confirmed = await synchronization.ReplaceAsync(replacement.ToArray(), job.Cancellation.Token).ConfigureAwait(false);
             phoneMutated = true;
             await Store.MergeAsync(
-                lease, null,
+                confirmed, null,
                 snapshot.PendingReplacements?.FirstOrDefault(p => p.ChatId == chatId)?.Token).ConfigureAwait(false);
             // The in-memory summary is replaced, and the chat's size cache and full-context flag
             // are cleared, so the next reply starts from the new summary.
